@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Libmpv;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
@@ -270,7 +269,7 @@ namespace ZenneLia
                 HlsSelection previewSelection=binding.Selection.Clone();
                 // Preview decoding needs no subtitle rendition.
                 previewSelection.SubtitleRenditionId="none";
-                HlsMediaManifest manifest=await binding.Session
+                HlsManifest manifest=await binding.Session
                     .GetSelectedMediaManifestAsync(previewSelection,preparation.Token);
                 // Live playlists get no previews, and every load-identity check is repeated
                 // because the manifest await may outlast the load.
@@ -563,7 +562,7 @@ namespace ZenneLia
 
         Form DialogOwner
         {
-            get { return host??this; }
+            get { return (Form)host??this; }
         }
 
         Form PreviewOwner
