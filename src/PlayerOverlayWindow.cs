@@ -66,9 +66,11 @@ namespace ZenneLia
             closeButton = Theme.Button("×", () => { if (CloseRequested != null) CloseRequested(); });
             closeButton.AccessibleName = "この動画を閉じる";
             Control[] children = { timeline, badge, playButton, timeLabel, hardwareStatusLabel, muteButton, volume, volumeLabel, menuButton, closeButton };
+            // The widths are taken before any layout here can change them.
+            foreach (Control child in children) preferredWidths[child] = child.Width;
+            SuspendLayout();
             foreach (Control child in children)
             {
-                preferredWidths[child] = child.Width;
                 child.Dock = DockStyle.None;
                 child.Anchor = AnchorStyles.None;
                 child.Margin = Padding.Empty;
@@ -87,6 +89,7 @@ namespace ZenneLia
             badge.MouseMove += (s, e) => MoveGrip();
             badge.MouseUp += (s, e) => EndGrip();
             SetTileNumber(1);
+            ResumeLayout(false);
         }
 
         protected override bool ShowWithoutActivation { get { return true; } }
@@ -134,7 +137,7 @@ namespace ZenneLia
         protected override void OnLayout(LayoutEventArgs e)
         {
             base.OnLayout(e);
-            if (badge == null) return;
+            if (preferredWidths.Count == 0) return;
             int gap = Gap, row = RowHeight, width = ClientSize.Width;
             timeline.SetBounds(gap, 0, Math.Max(0, width - 2 * gap), timeline.Height);
             int top = timeline.Height + gap;
