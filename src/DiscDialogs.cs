@@ -85,7 +85,7 @@ namespace ZenneLia
             kind.Items.AddRange(new object[] { "自動", "DVD", "Blu-ray" });
             kind.SelectedIndex = 0;
 
-            Label error = Theme.Label(place.Items.Count == 0 ? "準備のできた光学ドライブはありません。フォルダーかISOを選んでください。" : "", Theme.Muted);
+            Label error = Theme.Label(place.Items.Count == 0 ? "光学ドライブが見つかりません。フォルダーかISOを選んでください。" : "", Theme.Muted);
             error.SetBounds(20, 204, 430, 42);
 
             DiscSource result = null;
