@@ -33,7 +33,7 @@ namespace ZenneLia.Tests
         /// Opens a 4-second HLS of 1-second segments through the app's session and leases it
         /// as the save flow does. A live stream is the same playlist without its end tag.
         /// </summary>
-        sealed class Stream : IDisposable
+        sealed class Source : IDisposable
         {
             public HlsSession Session;
             public HlsSessionLease Lease;
@@ -50,7 +50,7 @@ namespace ZenneLia.Tests
             public void Dispose() { Lease.Dispose(); Session.Dispose(); }
         }
 
-        async Task<Stream> OpenAsync(bool live)
+        async Task<Source> OpenAsync(bool live)
         {
             string folder = Path.Combine(directory, "hls");
             Directory.CreateDirectory(folder);
@@ -58,7 +58,7 @@ namespace ZenneLia.Tests
             Run("ffmpeg", "-hide_banner -loglevel error -f lavfi -i testsrc=size=160x120:rate=25 -f lavfi -i sine=frequency=440 -t 4 "
                 + "-c:v libx264 -preset ultrafast -g 25 -c:a aac -f hls -hls_time 1 -hls_list_size 0 -hls_playlist_type vod \"" + playlist + "\"");
             if (live) File.WriteAllLines(playlist, File.ReadAllLines(playlist).Where(l => l != "#EXT-X-ENDLIST" && !l.StartsWith("#EXT-X-PLAYLIST-TYPE")));
-            Stream stream = new Stream { Session = await HlsSession.CreateAsync(new HlsOpenRequest { Input = playlist }, CancellationToken.None) };
+            Source stream = new Source { Session = await HlsSession.CreateAsync(new HlsOpenRequest { Input = playlist }, CancellationToken.None) };
             stream.Lease = stream.Session.AcquireLease(new HlsSelection());
             stream.Manifest = await stream.Session.GetSelectedMediaManifestAsync(new HlsSelection(), CancellationToken.None);
             Assert.Equal(live, stream.Manifest.IsLive);
@@ -95,7 +95,7 @@ namespace ZenneLia.Tests
         {
             string output = Path.Combine(directory, "saved.mkv");
             Sink sink = new Sink();
-            using (Stream stream = await OpenAsync(false))
+            using (Source stream = await OpenAsync(false))
             using (StreamRecorder recorder = new StreamRecorder(sink))
             {
                 await recorder.StartAsync(stream.Request(output), CancellationToken.None);
@@ -119,7 +119,7 @@ namespace ZenneLia.Tests
         public async Task AudioOnlyM4aHoldsOnlyAudio()
         {
             string output = Path.Combine(directory, "saved.m4a");
-            using (Stream stream = await OpenAsync(false))
+            using (Source stream = await OpenAsync(false))
             using (StreamRecorder recorder = new StreamRecorder(null))
             {
                 StreamRecordingRequest request = stream.Request(output);
@@ -130,6 +130,7 @@ namespace ZenneLia.Tests
             }
             var probe = Probe(output);
             Assert.Equal("audio", probe.Streams);
+            Assert.Contains("m4a", Run("ffprobe", "-v error -show_entries format=format_name -of default=nw=1:nk=1 \"" + output + "\""));
             Assert.InRange(probe.Duration, 3.5, 4.5);
         }
 
@@ -138,7 +139,7 @@ namespace ZenneLia.Tests
         {
             string output = Path.Combine(directory, "live.mkv");
             Sink sink = new Sink();
-            using (Stream stream = await OpenAsync(true))
+            using (Source stream = await OpenAsync(true))
             using (StreamRecorder recorder = new StreamRecorder(sink))
             {
                 await recorder.StartAsync(stream.Request(output), CancellationToken.None);
@@ -161,7 +162,7 @@ namespace ZenneLia.Tests
         public async Task CancelKillsRecordingAndLeavesNoFile()
         {
             string output = Path.Combine(directory, "cancel.mkv");
-            using (Stream stream = await OpenAsync(true))
+            using (Source stream = await OpenAsync(true))
             using (StreamRecorder recorder = new StreamRecorder(null))
             {
                 await recorder.StartAsync(stream.Request(output), CancellationToken.None);
@@ -177,7 +178,7 @@ namespace ZenneLia.Tests
         public async Task RequiredSubtitlesMissingFails()
         {
             string output = Path.Combine(directory, "subs.mkv");
-            using (Stream stream = await OpenAsync(false))
+            using (Source stream = await OpenAsync(false))
             using (StreamRecorder recorder = new StreamRecorder(null))
             {
                 StreamRecordingRequest request = stream.Request(output);
