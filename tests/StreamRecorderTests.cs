@@ -50,7 +50,7 @@ namespace ZenneLia.Tests
             public void Dispose() { Lease.Dispose(); Session.Dispose(); }
         }
 
-        async Task<Source> OpenAsync(bool live)
+        async Task<Source> OpenAsync(bool live, bool subtitles = false)
         {
             string folder = Path.Combine(directory, "hls");
             Directory.CreateDirectory(folder);
@@ -58,6 +58,15 @@ namespace ZenneLia.Tests
             Run("ffmpeg", "-hide_banner -loglevel error -f lavfi -i testsrc=size=160x120:rate=25 -f lavfi -i sine=frequency=440 -t 4 "
                 + "-c:v libx264 -preset ultrafast -g 25 -c:a aac -f hls -hls_time 1 -hls_list_size 0 -hls_playlist_type vod \"" + playlist + "\"");
             if (live) File.WriteAllLines(playlist, File.ReadAllLines(playlist).Where(l => l != "#EXT-X-ENDLIST" && !l.StartsWith("#EXT-X-PLAYLIST-TYPE")));
+            if (subtitles)
+            {
+                // A master playlist with one WebVTT rendition beside the media playlist.
+                File.WriteAllText(Path.Combine(folder, "sub0.vtt"), "WEBVTT\n\n00:00:00.500 --> 00:00:02.000\nこんにちは\n");
+                File.WriteAllText(Path.Combine(folder, "subs.m3u8"), "#EXTM3U\n#EXT-X-TARGETDURATION:4\n#EXTINF:4.0,\nsub0.vtt\n#EXT-X-ENDLIST\n");
+                playlist = Path.Combine(folder, "master.m3u8");
+                File.WriteAllText(playlist, "#EXTM3U\n#EXT-X-MEDIA:TYPE=SUBTITLES,GROUP-ID=\"s\",NAME=\"ja\",LANGUAGE=\"ja\",DEFAULT=YES,URI=\"subs.m3u8\"\n"
+                    + "#EXT-X-STREAM-INF:BANDWIDTH=300000,SUBTITLES=\"s\"\nindex.m3u8\n");
+            }
             Source stream = new Source { Session = await HlsSession.CreateAsync(new HlsOpenRequest { Input = playlist }, CancellationToken.None) };
             stream.Lease = stream.Session.AcquireLease(new HlsSelection());
             stream.Manifest = await stream.Session.GetSelectedMediaManifestAsync(new HlsSelection(), CancellationToken.None);
@@ -172,6 +181,21 @@ namespace ZenneLia.Tests
                 await Assert.ThrowsAnyAsync<OperationCanceledException>(() => recorder.Completion);
             }
             Assert.Empty(Directory.GetFiles(directory));
+        }
+
+        [Fact]
+        public async Task SubtitleRenditionIsSaved()
+        {
+            string output = Path.Combine(directory, "subs.mkv");
+            using (Source stream = await OpenAsync(false, true))
+            using (StreamRecorder recorder = new StreamRecorder(null))
+            {
+                StreamRecordingRequest request = stream.Request(output);
+                request.RequireSubtitles = true;
+                await recorder.StartAsync(request, CancellationToken.None);
+                await recorder.Completion;
+            }
+            Assert.Equal("video,audio,subtitle", Probe(output).Streams);
         }
 
         [Fact]
