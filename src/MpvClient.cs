@@ -89,6 +89,8 @@ namespace ZenneLia
                 "--gpu-sw=yes",
                 "--idle=yes", "--keep-open=yes", "--input-ipc-server=" + server,
                 "--config-dir=" + engineDirectory, "--input-default-bindings=no", "--no-input-terminal", "--osc=no",
+                // No status line on the console output, which the Diagnostic event passes on line by line.
+                "--quiet",
                 "--volume=" + volume.ToString(CultureInfo.InvariantCulture), "--mute=" + (muted ? "yes" : "no"),
             };
             if (!string.IsNullOrEmpty(hardwareDecoderMode)) arguments.Add("--hwdec=" + hardwareDecoderMode);
