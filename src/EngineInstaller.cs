@@ -11,9 +11,6 @@ namespace ZenneLia
     /// </summary>
     internal static class EngineInstaller
     {
-        // The same test as Program.IsWindows, which stays out of the build until its window can be built.
-        static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
-
         internal static string EngineDirectory => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "engine");
 
         internal static Task<string> EnsureAsync(IProgress<EngineInstallProgress> progress, CancellationToken token)
@@ -28,11 +25,11 @@ namespace ZenneLia
         internal static Task<string> LocateAsync(string name, string label, IProgress<EngineInstallProgress> progress, CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
-            string file = IsWindows ? name + ".exe" : name;
+            string file = Program.IsWindows ? name + ".exe" : name;
             string local = Path.Combine(EngineDirectory, file);
             if (File.Exists(local))
                 return Task.FromResult(local);
-            if (!IsWindows)
+            if (!Program.IsWindows)
             {
                 foreach (string directory in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
                 {
@@ -44,7 +41,7 @@ namespace ZenneLia
                 }
             }
             string message = label + "が見つかりません。" + local + " に " + file + " を配置してください" +
-                (IsWindows ? "。" : "（または " + name + " をインストールして PATH に置いてください）。");
+                (Program.IsWindows ? "。" : "（または " + name + " をインストールして PATH に置いてください）。");
             if (progress != null)
                 progress.Report(new EngineInstallProgress(message, 0));
             throw new FileNotFoundException(message, local);

@@ -142,9 +142,6 @@ namespace ZenneLia.Tests
             Assert.Equal(expected, File.ReadAllText(path));
         }
 
-#if COMPARISON_TIMELINE
-        // ComparisonTimeline takes ComparisonMediaState, which needs MainForm; these run once both
-        // are in the build and the #if goes.
         [Fact]
         public void CommonRangeIsTheSpanEveryVideoCoversOnTheReferenceTimeline()
         {
@@ -169,6 +166,5 @@ namespace ZenneLia.Tests
                 ComparisonTimeline.CommonRange(new ComparisonMediaState[0], new double[0], out start, out end));
             Assert.Equal("ローカルの有限動画を2本以上開いてください。", empty.Message);
         }
-#endif
     }
 }
