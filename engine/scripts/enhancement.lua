@@ -170,14 +170,15 @@ local function again() if last then apply(last) end end
 mp.observe_property("video-params/gamma", "string", again)
 mp.observe_property("hwdec-current", "string", again)
 
--- AutoFallback: when interpolation keeps dropping frames for three seconds in a row, it stops and
--- playback goes on normally until the interpolation settings change.
+-- AutoFallback: when interpolation keeps dropping frames or lagging behind the audio for three
+-- seconds in a row, it stops and playback goes on normally until the interpolation settings change.
 mp.add_periodic_timer(1, function()
     local s = last
     if not (s and s.Enabled and s.Interpolate and s.AutoFallback) or fallback then return end
     local now = (mp.get_property_number("frame-drop-count", 0) or 0) + (mp.get_property_number("decoder-frame-drop-count", 0) or 0)
         + (mp.get_property_number("vo-delayed-frame-count", 0) or 0)
-    if drops and now - drops >= 5 then overloads = overloads + 1 else overloads = 0 end
+    local late = math.abs(mp.get_property_number("avsync", 0) or 0) > 0.3
+    if drops and (now - drops >= 2 or late) then overloads = overloads + 1 else overloads = 0 end
     drops = now
     if overloads >= 3 then
         fallback = string.format("%d/%d", s.InterpolationMode, s.InterpolationFps)
