@@ -25,6 +25,9 @@ namespace ZenneLia
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+            // Menu dropdowns that are not given a renderer use the manager's; under Mono that
+            // includes those of menu bars painted with DarkMenuRenderer.
+            ToolStripManager.Renderer = new DarkMenuRenderer();
             Application.Run(new MultiPlayerForm(args ?? new string[0]));
         }
     }
