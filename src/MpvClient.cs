@@ -216,15 +216,17 @@ namespace ZenneLia
         {
             var wait = new SeekWait();
             Task<object> reply = Send(new object[] { "seek", seconds, mode }, mediaGeneration, token, wait);
-            using (token.Register(() => { Cancel(reply); wait.Source.TrySetCanceled(); }))
+            try
             {
-                try { await reply.ConfigureAwait(false); }
-                catch
+                using (token.Register(() => { Cancel(reply); wait.Source.TrySetCanceled(); }))
                 {
-                    lock (sync) seekWaits.Remove(wait);
-                    throw;
+                    await reply.ConfigureAwait(false);
+                    await wait.Source.Task.ConfigureAwait(false);
                 }
-                await wait.Source.Task.ConfigureAwait(false);
+            }
+            finally
+            {
+                lock (sync) seekWaits.Remove(wait);
             }
             token.ThrowIfCancellationRequested();
             if (MediaGeneration != mediaGeneration) throw new OperationCanceledException("再生中のメディアが変更されました。");

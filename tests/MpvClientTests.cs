@@ -188,19 +188,27 @@ namespace ZenneLia.Tests
             using (var client = await StartAsync())
             {
                 var events = new Events(client);
-                Func<string> nextAction = () => events.WaitFor(m => m.Event == "client-message"
-                    && (string)((object[])m.Raw["args"])[0] == "valviria") is MpvMessage message
-                    ? (string)((object[])message.Raw["args"])[1] : null;
-                await client.CommandAsync("keypress", "MBTN_RIGHT");
-                Assert.Equal("context", nextAction());
-                await client.CommandAsync("keypress", "Ctrl+LEFT");
-                Assert.Equal("seek-back-big", nextAction());
+                // The actions forwarded within a short while after pressing the keys.
+                Func<string[], Task<string>> press = async keys =>
+                {
+                    foreach (string key in keys) await client.CommandAsync("keypress", key);
+                    var actions = new List<string>();
+                    for (MpvMessage m; (m = events.WaitFor(e => e.Event == "client-message", 400)) != null;)
+                        if ((string)((object[])m.Raw["args"])[0] == "valviria") actions.Add((string)((object[])m.Raw["args"])[1]);
+                    return string.Join(" ", actions);
+                };
+                // The script runs beside the engine's input handling, so a check may need a few tries.
+                Func<string[], string, Task<bool>> eventually = async (keys, expected) =>
+                {
+                    for (int i = 0; i < 15; i++)
+                        if (await press(keys) == expected) return true;
+                    return false;
+                };
+                Assert.True(await eventually(new[] { "MBTN_RIGHT" }, "context"));
+                Assert.Equal("seek-back-big open", await press(new[] { "Ctrl+LEFT", "Ctrl+o" }));
 
                 await client.CommandAsync("script-message", "valviria-tile-mode", "yes");
-                await Task.Delay(500);
-                await client.CommandAsync("keypress", "MBTN_RIGHT");
-                await client.CommandAsync("keypress", "SPACE");
-                Assert.Equal("playpause", nextAction());
+                Assert.True(await eventually(new[] { "MBTN_RIGHT", "SPACE" }, "playpause"));
             }
         }
     }

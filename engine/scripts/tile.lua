@@ -5,7 +5,7 @@ local function set_tile_mode(value)
     if value == "yes" then
         mp.input_disable_section("valviria-mouse")
     else
-        mp.input_enable_section("valviria-mouse", "allow-hide-cursor+allow-vo-dragging")
+        mp.input_enable_section("valviria-mouse", "allow-hide-cursor")
     end
 end
 
