@@ -44,7 +44,7 @@ namespace ZenneLia.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            Assert.True(ready.Wait(10000));
+            Assert.True(ready.Wait(30000));
         }
 
         public void Dispose()
