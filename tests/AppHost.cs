@@ -5,6 +5,10 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
+// Windows under Mono share one X connection, and the engines compete for two cores: the test
+// classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZenneLia.Tests
 {
     /// <summary>
