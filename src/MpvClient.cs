@@ -127,8 +127,14 @@ namespace ZenneLia
             NamedPipeClientStream client;
             while (true)
             {
-                disposal.Token.ThrowIfCancellationRequested();
-                if (engine.HasExited)
+                bool exited;
+                // Checked under the lock, because Dispose releases the process once it has set disposed.
+                lock (sync)
+                {
+                    if (disposed) throw new OperationCanceledException("再生エンジンの起動は中止されました。");
+                    exited = engine.HasExited;
+                }
+                if (exited)
                     throw new InvalidOperationException("再生エンジンが起動直後に終了しました（終了コード " +
                         engine.ExitCode.ToString(CultureInfo.InvariantCulture) + "）。");
                 if (DateTime.UtcNow > deadline)
@@ -158,9 +164,9 @@ namespace ZenneLia
             new Thread(() => ReadLoop(client, engine)) { IsBackground = true, Name = "mpv reader" }.Start();
         }
 
-        public Task<object> CommandAsync(params object[] command)
+        public async Task<object> CommandAsync(params object[] command)
         {
-            return Send(command, null, CancellationToken.None, null);
+            return await Send(command, null, CancellationToken.None, null).ConfigureAwait(false);
         }
 
         /// <summary>
