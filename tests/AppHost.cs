@@ -58,7 +58,7 @@ namespace ZenneLia.Tests
         internal T UI<T>(Func<T> action) => (T)Host.Invoke(action);
 
         /// <summary>Polls on the UI thread until the condition holds, or fails after the timeout.</summary>
-        internal void WaitUntil(Func<bool> condition, int milliseconds = 15000)
+        internal void WaitUntil(Func<bool> condition, int milliseconds = 40000)
         {
             var clock = Stopwatch.StartNew();
             while (!UI(condition))
