@@ -293,7 +293,7 @@ namespace ZenneLia {
           ShowStatus("選択したHLS字幕を読み込んでいます…", false);
           HlsSubtitleSource subtitle = await binding.Session.PrepareSubtitleAsync(binding.Selection, startTime, preparation.Token);
           if (generation != loadGeneration || closing) return;
-          if (subtitle != null) { await Send("sub-add", subtitle.Url, "select", subtitle.Name, subtitle.Language); await Set("sub-visibility", true); }
+          if (subtitle != null) { await Send("sub-add", subtitle.Url, "select", subtitle.Name, subtitle.Language ?? ""); await Set("sub-visibility", true); }
         } catch (OperationCanceledException) { if (generation != loadGeneration || closing) return; }
         catch (Exception exception) { subtitleError = "字幕: " + MediaPrivacy.SafeSource(exception.Message); }
         finally { if (ReferenceEquals(hlsSubtitlePreparation, preparation)) hlsSubtitlePreparation = null; preparation.Dispose(); }
