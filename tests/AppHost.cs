@@ -8,7 +8,37 @@ using Xunit;
 namespace ZenneLia.Tests
 {
     /// <summary>
-    /// The program's window as Program.Main opens it, on its own UI thread, with its settings in a
+    /// The one UI thread of the test run. Mono's WindowsFormsSynchronizationContext posts every await
+    /// continuation through a single static control made on the first thread that needed it, so a
+    /// window on any later UI thread never resumes its awaits; every test window lives here.
+    /// </summary>
+    internal static class UiThread
+    {
+        static readonly Control marshal = Start();
+
+        static Control Start()
+        {
+            Control control = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                control = new Control();
+                control.CreateControl();
+                ready.Set();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait();
+            return control;
+        }
+
+        internal static T Invoke<T>(Func<T> action) => (T)marshal.Invoke(action);
+    }
+
+    /// <summary>
+    /// The program's window as Program.Main opens it, on the test run's UI thread, with its settings in a
     /// temporary folder, and clips made with ffmpeg. Needs X (the tests run under Xvfb), mpv and ffmpeg.
     /// </summary>
     public sealed class AppHost : IDisposable
@@ -38,15 +68,13 @@ namespace ZenneLia.Tests
         public void Start(params string[] args)
         {
             var shown = new ManualResetEventSlim();
-            var thread = new Thread(() =>
+            Host = UiThread.Invoke(() =>
             {
-                Host = new MultiPlayerForm(args);
-                Host.Shown += (s, e) => shown.Set();
-                Application.Run(Host);
+                var host = new MultiPlayerForm(args);
+                host.Shown += (s, e) => shown.Set();
+                host.Show();
+                return host;
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
             Assert.True(shown.Wait(15000));
         }
 

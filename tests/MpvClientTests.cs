@@ -12,7 +12,7 @@ using Xunit;
 namespace ZenneLia.Tests
 {
     /// <summary>
-    /// A window for the engine to draw into, on its own UI thread, and a four-second clip made with
+    /// A window for the engine to draw into, on the test run's UI thread, and a four-second clip made with
     /// ffmpeg. Needs X (the tests run under Xvfb), mpv and ffmpeg.
     /// </summary>
     public sealed class EngineFixture : IDisposable
@@ -33,17 +33,15 @@ namespace ZenneLia.Tests
             ffmpeg.WaitForExit();
             Assert.Equal(0, ffmpeg.ExitCode);
             var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
+            form = UiThread.Invoke(() =>
             {
-                form = new Form { ClientSize = new System.Drawing.Size(400, 300) };
+                var window = new Form { ClientSize = new System.Drawing.Size(400, 300) };
                 var panel = new Panel { Location = new System.Drawing.Point(0, 0), Size = SurfaceSize };
-                form.Controls.Add(panel);
-                form.Shown += (s, e) => { Surface = panel.Handle; ready.Set(); };
-                Application.Run(form);
+                window.Controls.Add(panel);
+                window.Shown += (s, e) => { Surface = panel.Handle; ready.Set(); };
+                window.Show();
+                return window;
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
             Assert.True(ready.Wait(10000));
         }
 
