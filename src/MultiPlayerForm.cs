@@ -758,8 +758,8 @@ namespace ZenneLia
                 // (120), and high-resolution wheels send smaller parts.
                 int delta = (short)((long)message.WParam >> 16);
                 long keyFlags = (long)message.WParam & 0xffff;
-                Keys modifiers = (((keyFlags & 0x0004) != 0) ? Keys.Control : Keys.None) |
-                    (((keyFlags & 0x0008) != 0) ? Keys.Shift : Keys.None);
+                Keys modifiers = (((keyFlags & 0x0008) != 0) ? Keys.Control : Keys.None) |
+                    (((keyFlags & 0x0004) != 0) ? Keys.Shift : Keys.None);
                 HandleTileWheel(hovered, delta, modifiers); return true;
             }
             if (!IsInputActive || !OwnsInputMessage(message.HWnd)) return false;
