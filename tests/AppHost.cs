@@ -34,19 +34,38 @@ namespace ZenneLia.Tests
             return path;
         }
 
-        /// <summary>Opens the window with these arguments, as Program.Main does, and waits until it is shown.</summary>
-        public void Start(params string[] args)
+        /// <summary>
+        /// One UI thread serves every test: Mono's WindowsFormsSynchronizationContext posts to a
+        /// control made on the first UI thread, so awaits on a later thread would never resume.
+        /// </summary>
+        static readonly Lazy<Control> UiThread = new Lazy<Control>(() =>
         {
-            var shown = new ManualResetEventSlim();
+            Control invoker = null;
+            var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
-                Host = new MultiPlayerForm(args);
-                Host.Shown += (s, e) => shown.Set();
-                Application.Run(Host);
+                invoker = new Control();
+                invoker.CreateControl();
+                ready.Set();
+                Application.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
+            ready.Wait();
+            return invoker;
+        });
+
+        /// <summary>Opens the window with these arguments, as Program.Main does, and waits until it is shown.</summary>
+        public void Start(params string[] args)
+        {
+            var shown = new ManualResetEventSlim();
+            UiThread.Value.Invoke(new Action(() =>
+            {
+                Host = new MultiPlayerForm(args);
+                Host.Shown += (s, e) => shown.Set();
+                Host.Show();
+            }));
             Assert.True(shown.Wait(15000));
         }
 
