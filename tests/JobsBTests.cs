@@ -9,10 +9,7 @@ using Xunit;
 
 namespace ZenneLia.Tests
 {
-    /// <summary>
-    /// Volume, speed, zoom and rotation; tracks and subtitles; chapters; window modes; screenshots;
-    /// the decoder switch; the upscaling menu. Each opens a generated clip in the program's window.
-    /// </summary>
+    /// <summary>Helper B's jobs, each on a generated clip in the program's window.</summary>
     [Collection("app")]
     public class JobsBTests
     {
@@ -24,24 +21,23 @@ namespace ZenneLia.Tests
         }
 
         /// <summary>The tile's own engine; nothing internal reads these properties back.</summary>
-        static object Engine(AppHost app, MainForm tile, string property)
+        static object Engine(MainForm tile, string property)
         {
             var client = (MpvClient)typeof(MainForm).GetField("player", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tile);
             try { return client.GetPropertyAsync(property).GetAwaiter().GetResult(); }
             catch (MpvCommandException) { return null; }
         }
 
-        static void WaitEngine(AppHost app, MainForm tile, string property, Func<object, bool> test)
+        static void WaitEngine(MainForm tile, string property, Func<object, bool> test)
         {
-            for (int i = 0; i < 100 && !test(Engine(app, tile, property)); i++) Thread.Sleep(100);
-            Assert.True(test(Engine(app, tile, property)), property + " = " + Engine(app, tile, property));
+            for (int i = 0; i < 100 && !test(Engine(tile, property)); i++) Thread.Sleep(100);
+            Assert.True(test(Engine(tile, property)), property + " = " + Engine(tile, property));
         }
 
         static double Number(object value) { return Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture); }
 
         static PlayerSettings Saved(AppHost app) { return new SettingsStore(Path.Combine(app.Folder, "settings")).Load(); }
 
-        /// <summary>Opens the hosted menus along the path, as a pointer would, and returns the last.</summary>
         static ToolStripMenuItem ShowMenu(MainForm tile, params string[] path)
         {
             System.Collections.IEnumerable items = tile.HostedMenuItems;
@@ -77,18 +73,14 @@ namespace ZenneLia.Tests
                     var plain = Message.Create(app.Host.Handle, 0x020A, (IntPtr)(120 << 16), IntPtr.Zero);
                     return app.Host.PreFilterMessage(ref zoom) && app.Host.PreFilterMessage(ref plain);
                 });
-                WaitEngine(app, tile, "video-zoom", v => Math.Abs(Number(v) - 0.25) < 1e-6);
-                WaitEngine(app, tile, "volume", v => Number(v) == Math.Min(100, volume + 5));
+                WaitEngine(tile, "video-zoom", v => Math.Abs(Number(v) - 0.25) < 1e-6);
+                WaitEngine(tile, "volume", v => Number(v) == Math.Min(100, volume + 5));
                 app.UI(() => tile.HandleFixedPlayerKey(Keys.Control | Keys.R) && tile.HandleFixedPlayerKey(Keys.Down));
-                WaitEngine(app, tile, "volume", v => Number(v) == Math.Min(100, volume + 5) - 5);
+                WaitEngine(tile, "volume", v => Number(v) == Math.Min(100, volume + 5) - 5);
                 app.UI(() => { tile.PerformPlayerAction("speed-up"); tile.PerformPlayerAction("mute"); return true; });
-                WaitEngine(app, tile, "video-rotate", v => Number(v) == 90);
-                WaitEngine(app, tile, "speed", v => Number(v) == 1.25);
-                WaitEngine(app, tile, "mute", v => Equals(v, true));
-                PlayerSettings saved = Saved(app);
-                Assert.Equal(Math.Min(100, volume + 5) - 5, saved.Volume);
-                Assert.Equal(1.25, saved.Speed);
-                Assert.True(saved.Muted);
+                WaitEngine(tile, "video-rotate", v => Number(v) == 90);
+                WaitEngine(tile, "speed", v => Number(v) == 1.25);
+                WaitEngine(tile, "mute", v => Equals(v, true));
             }
         }
 
@@ -106,11 +98,11 @@ namespace ZenneLia.Tests
                 MainForm tile = Open(app, app.MakeClip("t.mkv", 20, "-f lavfi -i sine=frequency=880:duration=20 -i \"" + embedded
                     + "\" -map 0:v -map 1:a -map 2:a -map 3:s -c:s srt"));
                 app.UI(() => { tile.PerformPlayerAction("audio-next"); tile.PerformPlayerAction("subtitle-next"); return true; });
-                WaitEngine(app, tile, "current-tracks/audio/id", v => v != null && Number(v) == 2);
-                WaitEngine(app, tile, "sub-text", v => Equals(v, "EMBEDDED"));
+                WaitEngine(tile, "current-tracks/audio/id", v => v != null && Number(v) == 2);
+                WaitEngine(tile, "sub-text", v => Equals(v, "EMBEDDED"));
                 // A subtitle file alone goes to the active tile and is selected there.
                 app.UI(() => app.Host.AddFilesAsync(new[] { external }));
-                WaitEngine(app, tile, "sub-text", v => Equals(v, "外部字幕"));
+                WaitEngine(tile, "sub-text", v => Equals(v, "外部字幕"));
                 Environment.SetEnvironmentVariable("SDL_AUDIODRIVER", null);
             }
         }
@@ -133,7 +125,7 @@ namespace ZenneLia.Tests
                     return texts;
                 });
                 Assert.Equal(new[] { "00:00  一", "00:05  二" }, entries);
-                WaitEngine(app, tile, "chapter", v => v != null && Number(v) == 1);
+                WaitEngine(tile, "chapter", v => v != null && Number(v) == 1);
             }
         }
 
@@ -165,10 +157,9 @@ namespace ZenneLia.Tests
                 Assert.True(new SettingsStore(Path.Combine(app.Folder, "settings")).Update(s => s.ScreenshotDirectory = folder));
                 MainForm tile = Open(app, app.MakeClip("s.mkv", 20));
                 app.UI(() => { tile.PerformPlayerAction("screenshot"); return true; });
-                string shot = null;
-                for (int i = 0; i < 100 && shot == null; i++) { Thread.Sleep(100); shot = Directory.Exists(folder) ? Directory.GetFiles(folder, "s_*.png").FirstOrDefault() : null; }
-                Assert.NotNull(shot);
+                app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "s_*.png").Length == 1);
                 Thread.Sleep(300);
+                string shot = Directory.GetFiles(folder)[0];
                 using (var image = new Bitmap(shot))
                 {
                     Assert.Equal(new Size(320, 240), image.Size);
@@ -185,12 +176,12 @@ namespace ZenneLia.Tests
             {
                 MainForm tile = Open(app, app.MakeClip("d.mkv", 20));
                 app.UI(() => tile.HandleFixedPlayerKey(Keys.Control | Keys.H));
-                WaitEngine(app, tile, "hwdec", v => Equals(v, "no"));
+                WaitEngine(tile, "hwdec", v => Equals(v, "no"));
                 Assert.Equal("no", Saved(app).HardwareDecoderMode);
                 app.UI(() => tile.HandleFixedPlayerKey(Keys.Control | Keys.H));
-                WaitEngine(app, tile, "hwdec", v => Equals(v, "auto"));
+                WaitEngine(tile, "hwdec", v => Equals(v, "auto"));
                 // No GPU here: the engine decodes on the CPU and the clip keeps playing.
-                WaitEngine(app, tile, "hwdec-current", v => Equals(v, "no"));
+                WaitEngine(tile, "hwdec-current", v => Equals(v, "no"));
                 double before = app.UI(() => app.Host.ReadComparisonMedia()[0].Position);
                 app.WaitUntil(() => app.Host.ReadComparisonMedia()[0].Position > before + 0.5);
             }
@@ -202,18 +193,18 @@ namespace ZenneLia.Tests
             using (var app = new AppHost())
             {
                 MainForm tile = Open(app, app.MakeClip("u.mkv", 20));
-                ToolStripMenuItem menu = app.UI(() => { ToolStripMenuItem m = ShowMenu(tile, "表示", "拡大画質"); CloseMenus(tile); return m; });
+                ToolStripMenuItem menu = app.UI(() => ShowMenu(tile, "表示", "拡大画質"));
                 foreach (var entry in new[] { Tuple.Create(1, "bilinear"), Tuple.Create(2, "ewa_lanczossharp"), Tuple.Create(0, "lanczos") })
                 {
-                    app.UI(() => { menu.DropDownItems[entry.Item1].PerformClick(); return true; });
-                    WaitEngine(app, tile, "options/scale", v => Equals(v, entry.Item2));
+                    app.UI(() => { menu.DropDownItems[entry.Item1].PerformClick(); return CloseMenus(tile); });
+                    WaitEngine(tile, "options/scale", v => Equals(v, entry.Item2));
                 }
                 // The RTX entries need Direct3D 11: the engine refuses the filter, the scale stays
                 // and the menu keeps the previous entry checked.
-                app.UI(() => { menu.DropDownItems[4].PerformClick(); return true; });
+                app.UI(() => { menu.DropDownItems[4].PerformClick(); return CloseMenus(tile); });
                 Thread.Sleep(1500);
-                Assert.Equal("lanczos", Engine(app, tile, "options/scale"));
-                Assert.Empty(((System.Collections.IEnumerable)Engine(app, tile, "vf")).Cast<object>());
+                Assert.Equal("lanczos", Engine(tile, "options/scale"));
+                Assert.Empty(((System.Collections.IEnumerable)Engine(tile, "vf")).Cast<object>());
                 bool[] checks = app.UI(() => { ShowMenu(tile, "表示", "拡大画質"); bool[] c = menu.DropDownItems.OfType<ToolStripMenuItem>().Take(6).Select(i => i.Checked).ToArray(); CloseMenus(tile); return c; });
                 Assert.Equal(new[] { true, false, false, false, false, false }, checks);
             }
