@@ -40,6 +40,8 @@ namespace ZenneLia.Tests
             var shown = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(new ThreadContext());
                 Host = new MultiPlayerForm(args);
                 Host.Shown += (s, e) => shown.Set();
                 Application.Run(Host);
@@ -48,6 +50,20 @@ namespace ZenneLia.Tests
             thread.IsBackground = true;
             thread.Start();
             Assert.True(shown.Wait(15000));
+        }
+
+        /// <summary>
+        /// Mono's WindowsFormsSynchronizationContext posts to one control made on the first UI thread
+        /// of the process, so once that thread has ended, awaits on a later window's thread never
+        /// resume. Each window's thread gets this context instead, posting to a control of its own.
+        /// </summary>
+        sealed class ThreadContext : SynchronizationContext
+        {
+            readonly Control control = new Control();
+            public ThreadContext() { control.CreateControl(); }
+            public override void Post(SendOrPostCallback d, object state) { control.BeginInvoke(d, state); }
+            public override void Send(SendOrPostCallback d, object state) { control.Invoke(d, state); }
+            public override SynchronizationContext CreateCopy() { return this; }
         }
 
         /// <summary>Runs on the UI thread.</summary>
