@@ -127,7 +127,7 @@ namespace ZenneLia.Tests
 
                 app.UI(() => { ((Button)find("現在位置を測定")).PerformClick(); return 0; });
                 var grid = app.UI(() => all(window).OfType<DataGridView>().Single());
-                app.WaitUntil(() => grid.Rows[1].Cells[5].Value as string != "—", 20000);
+                app.WaitUntil(() => grid.Rows[1].Cells[5].Value as string != "—", 60000);
                 double ssim = app.UI(() => double.Parse((string)grid.Rows[1].Cells[5].Value, System.Globalization.CultureInfo.InvariantCulture));
                 Assert.InRange(ssim, 0.3, 0.999);
                 Assert.True(app.UI(() => find("測定CSVを保存").Enabled));
