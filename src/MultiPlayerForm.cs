@@ -717,7 +717,8 @@ namespace ZenneLia
             }
             foreach (MainForm player in players)
             {
-                bool interacting = player.IsTileInteracting || (MenuIsOpen && ReferenceEquals(activePlayer, player));
+                // Under X the overlay takes focus when shown, and the focus change closes the menu.
+                bool interacting = player.IsTileInteracting || (MenuIsOpen && ReferenceEquals(activePlayer, player) && Program.IsWindows);
                 if (ReferenceEquals(player, hovered) || interacting) lastHover[player] = now;
                 DateTime last;
                 bool recentlyHovered = lastHover.TryGetValue(player, out last) && (now - last).TotalSeconds < 1;
