@@ -40,6 +40,8 @@ namespace ZenneLia.Tests
             var shown = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(new ThreadContext());
                 Host = new MultiPlayerForm(args);
                 Host.Shown += (s, e) => shown.Set();
                 Application.Run(Host);
@@ -48,6 +50,19 @@ namespace ZenneLia.Tests
             thread.IsBackground = true;
             thread.Start();
             Assert.True(shown.Wait(15000));
+        }
+
+        /// <summary>
+        /// Posts to the thread it is made on. Mono's own WinForms context posts through one control
+        /// made on the first thread that used it, which may be another test's thread, long ended.
+        /// </summary>
+        sealed class ThreadContext : SynchronizationContext
+        {
+            readonly Control target = new Control();
+            public ThreadContext() { target.CreateControl(); }
+            public override void Post(SendOrPostCallback d, object state) { target.BeginInvoke(d, state); }
+            public override void Send(SendOrPostCallback d, object state) { target.Invoke(d, state); }
+            public override SynchronizationContext CreateCopy() { return this; }
         }
 
         /// <summary>Runs on the UI thread.</summary>
