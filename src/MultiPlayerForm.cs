@@ -717,8 +717,7 @@ namespace ZenneLia
             }
             foreach (MainForm player in players)
             {
-                // Under X the overlay takes focus when shown, and the focus change closes the menu.
-                bool interacting = player.IsTileInteracting || (MenuIsOpen && ReferenceEquals(activePlayer, player) && Program.IsWindows);
+                bool interacting = player.IsTileInteracting || (MenuIsOpen && ReferenceEquals(activePlayer, player));
                 if (ReferenceEquals(player, hovered) || interacting) lastHover[player] = now;
                 DateTime last;
                 bool recentlyHovered = lastHover.TryGetValue(player, out last) && (now - last).TotalSeconds < 1;

@@ -94,6 +94,12 @@ namespace ZenneLia
 
         protected override bool ShowWithoutActivation { get { return true; } }
 
+        protected override void SetVisibleCore(bool value)
+        {
+            if (value) NativeMethods.NoInputFocus(Handle);
+            base.SetVisibleCore(value);
+        }
+
         protected override CreateParams CreateParams
         {
             get
