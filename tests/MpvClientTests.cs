@@ -168,7 +168,8 @@ namespace ZenneLia.Tests
 
             var quiet = await StartAsync();
             var quietEvents = new Events(quiet);
-            Task<object> pending = quiet.CommandAsync("loadfile", fixture.Clip);
+            // The engine answers only once the two-second subprocess ends, so the command is still pending.
+            Task<object> pending = quiet.CommandAsync("subprocess", new[] { "sleep", "2" }, false);
             quiet.Dispose();
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => pending);
             Assert.Null(quietEvents.WaitFor(m => m.Event == "engine-exited", 1500));
