@@ -12,29 +12,6 @@ namespace ZenneLia
     internal static class DiscDialogs
     {
         /// <summary>
-        /// The same fixed, dark modal shell as the player's other dialogs; sizes are in 96-DPI
-        /// units.
-        /// </summary>
-        internal static Form Create(string title, int width, int height)
-        {
-            return new Form
-            {
-                Text = title,
-                ClientSize = new Size(width, height),
-                StartPosition = FormStartPosition.CenterParent,
-                FormBorderStyle = FormBorderStyle.FixedDialog,
-                MaximizeBox = false,
-                MinimizeBox = false,
-                ShowInTaskbar = false,
-                BackColor = Theme.Background,
-                ForeColor = Theme.Text,
-                Font = new Font("Yu Gothic UI", 9.5f),
-                AutoScaleDimensions = new SizeF(96f, 96f),
-                AutoScaleMode = AutoScaleMode.Dpi
-            };
-        }
-
-        /// <summary>
         /// Chooses a ready optical drive, a disc folder or an ISO, and the kind (自動 reads it from
         /// the disc). The dialog stays open with a message until the choice makes a DVD or
         /// Blu-ray source.
@@ -42,7 +19,7 @@ namespace ZenneLia
         public static bool Open(IWin32Window owner, out DiscSource source)
         {
             source = null;
-            using (Form form = Create("DVD・Blu-ray・ISOを開く", 470, 300))
+            using (Form form = PlayerDialogs.Create("DVD・Blu-ray・ISOを開く", 470, 300))
             {
             Label guide = Theme.Label("光学ドライブ、BDMV / VIDEO_TS を含むディスクフォルダー、またはISOイメージを選んでください。", Theme.Muted);
             guide.SetBounds(20, 14, 430, 42);
@@ -138,7 +115,7 @@ namespace ZenneLia
         {
             chosen = null;
             string device = disc.DevicePath;
-            using (Form form = Create("ディスクの種類", 420, 150))
+            using (Form form = PlayerDialogs.Create("ディスクの種類", 420, 150))
             {
             Label question = Theme.Label("「" + Path.GetFileName(device) + "」の種類を判別できませんでした。\nDVDとBlu-rayのどちらとして開きますか？", null);
             question.SetBounds(20, 16, 380, 64);

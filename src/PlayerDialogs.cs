@@ -15,7 +15,7 @@ namespace ZenneLia
         /// coordinates callers use are in 96-DPI units, and AutoScaleMode.Dpi scales them to the
         /// monitor, so layouts are written once for 100% scaling.
         /// </summary>
-        private static Form Create(string title, int width, int height)
+        internal static Form Create(string title, int width, int height)
         {
             return new Form
             {
