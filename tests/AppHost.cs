@@ -41,6 +41,39 @@ namespace ZenneLia.Tests
         internal static T Invoke<T>(Func<T> action) => (T)marshal.Invoke(action);
     }
 
+    /// <summary>The command-line tools the tests make their media with and read their results by.</summary>
+    internal static class Tools
+    {
+        /// <summary>
+        /// Runs a tool to its end and returns its standard output; a non-zero exit fails the test
+        /// with what the tool printed.
+        /// </summary>
+        internal static string Run(string file, string arguments)
+        {
+            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            // dvdauthor reads the video standard from here.
+            info.EnvironmentVariables["VIDEO_FORMAT"] = "NTSC";
+            using (Process process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(60000), file + " did not finish");
+                Assert.True(process.ExitCode == 0, file + ": " + error.Result);
+                return output;
+            }
+        }
+
+        /// <summary>A DVD folder that dvdauthor makes from an NTSC testsrc clip of the given length.</summary>
+        internal static string AuthorDvd(string folder, string name, int seconds)
+        {
+            string clip = Path.Combine(folder, name + ".mpg"), root = Path.Combine(folder, name);
+            Run("ffmpeg", "-nostdin -v error -f lavfi -i testsrc=size=720x480:rate=30000/1001 -f lavfi -i sine -t " + seconds + " -target ntsc-dvd \"" + clip + "\"");
+            Run("dvdauthor", "-o \"" + root + "\" -t \"" + clip + "\"");
+            Run("dvdauthor", "-o \"" + root + "\" -T");
+            return root;
+        }
+    }
+
     /// <summary>
     /// The program's window as Program.Main opens it, on the test run's UI thread, with its settings in a
     /// temporary folder, and clips made with ffmpeg. Needs X (the tests run under Xvfb), mpv and ffmpeg.
@@ -60,11 +93,9 @@ namespace ZenneLia.Tests
         public string MakeClip(string name, double seconds, string extra = "")
         {
             string path = Path.Combine(Folder, name);
-            var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            Tools.Run("ffmpeg", string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "-nostdin -v error -f lavfi -i testsrc=duration={0}:size=320x240:rate=25 -f lavfi -i sine=duration={0} {1} -c:v mpeg4 -c:a aac -shortest \"{2}\"",
-                seconds, extra, path)) { UseShellExecute = false });
-            ffmpeg.WaitForExit();
-            Assert.Equal(0, ffmpeg.ExitCode);
+                seconds, extra, path));
             return path;
         }
 

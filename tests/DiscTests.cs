@@ -136,14 +136,9 @@ namespace ZenneLia.Tests
         }
 
         [Fact]
-        public async Task DvdAuthoredFromAClipPlaysThroughTheSourcesUrlAndOptions()
+        public void DvdAuthoredFromAClipPlaysThroughTheSourcesUrlAndOptions()
         {
-            string ffmpeg = await FfmpegInstaller.EnsureAsync(null, CancellationToken.None);
-            string clip = Path.Combine(directory, "clip.mpg");
-            string root = Path.Combine(directory, "Authored");
-            Run(ffmpeg, "-v error -f lavfi -i testsrc=size=720x480:rate=30000/1001 -f lavfi -i sine -t 1 -target ntsc-dvd \"" + clip + "\"");
-            Run("dvdauthor", "-o \"" + root + "\" -t \"" + clip + "\"");
-            Run("dvdauthor", "-o \"" + root + "\" -T");
+            string root = Tools.AuthorDvd(directory, "Authored", 1);
 
             DiscSource disc = DiscMedia.Probe(Path.Combine(root, "VIDEO_TS"));
             Assert.Equal(DiscKind.Dvd, disc.Kind);
@@ -157,23 +152,18 @@ namespace ZenneLia.Tests
             }
         }
 
+        /// <summary>The engine's exit code and every line it printed.</summary>
         static Tuple<int, string[]> Mpv(string arguments)
         {
             string mpv = EngineInstaller.EnsureAsync(null, CancellationToken.None).Result;
-            return Run(mpv, "--no-config --ao=null --vo=null --msg-level=all=warn " + arguments, false);
-        }
-
-        static Tuple<int, string[]> Run(string file, string arguments, bool check = true)
-        {
-            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.EnvironmentVariables["VIDEO_FORMAT"] = "NTSC";
+            var info = new ProcessStartInfo(mpv, "--no-config --ao=null --vo=null --msg-level=all=warn " + arguments)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (Process process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(20000), file + " did not finish");
+                Assert.True(process.WaitForExit(20000), "mpv did not finish");
                 string[] lines = (output + "\n" + error.Result).Split('\n').Where(l => l.Trim().Length > 0).ToArray();
-                if (check) Assert.True(process.ExitCode == 0, file + ": " + string.Join("\n", lines));
                 return Tuple.Create(process.ExitCode, lines);
             }
         }

@@ -42,10 +42,7 @@ namespace ZenneLia.Tests
         {
             using (var app = new AppHost())
             {
-                string clip = Path.Combine(app.Folder, "title.mpg"), dvd = Path.Combine(app.Folder, "DVD");
-                Run("ffmpeg", "-nostdin -v error -f lavfi -i testsrc=size=720x480:rate=30000/1001 -f lavfi -i sine -t 3 -target ntsc-dvd \"" + clip + "\"");
-                Run("dvdauthor", "-o \"" + dvd + "\" -t \"" + clip + "\"");
-                Run("dvdauthor", "-o \"" + dvd + "\" -T");
+                string dvd = Tools.AuthorDvd(app.Folder, "DVD", 3);
                 string bluRay = Path.Combine(app.Folder, "Broken");
                 Directory.CreateDirectory(Path.Combine(bluRay, "BDMV"));
                 File.WriteAllText(Path.Combine(bluRay, "BDMV", "index.bdmv"), "junk");
@@ -108,15 +105,5 @@ namespace ZenneLia.Tests
             return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
         }
 
-        static void Run(string file, string arguments)
-        {
-            var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false };
-            info.EnvironmentVariables["VIDEO_FORMAT"] = "NTSC";
-            using (Process process = Process.Start(info))
-            {
-                Assert.True(process.WaitForExit(20000), file + " did not finish");
-                Assert.Equal(0, process.ExitCode);
-            }
-        }
     }
 }

@@ -18,14 +18,6 @@ namespace ZenneLia.Tests
         static object Call(object target, string method, params object[] args) =>
             target.GetType().GetMethod(method, Private).Invoke(target, args);
 
-        static string Run(string file, string arguments)
-        {
-            var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true });
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            Assert.Equal(0, process.ExitCode);
-            return output;
-        }
 
         static bool SubtitleSelected(Task<object> title)
         {
@@ -42,7 +34,7 @@ namespace ZenneLia.Tests
                 // as ffmpeg writes them.
                 string srt = Path.Combine(app.Folder, "sub.srt"), master = Path.Combine(app.Folder, "master.m3u8");
                 File.WriteAllText(srt, "1\n00:00:00,000 --> 00:00:04,000\nsubtitle\n");
-                Run("ffmpeg", "-nostdin -v error -f lavfi -i testsrc=size=320x240:rate=25:duration=4 -f lavfi -i sine=duration=4 -f lavfi -i sine=frequency=880:duration=4 " +
+                Tools.Run("ffmpeg", "-nostdin -v error -f lavfi -i testsrc=size=320x240:rate=25:duration=4 -f lavfi -i sine=duration=4 -f lavfi -i sine=frequency=880:duration=4 " +
                     "-i \"" + srt + "\" -map 0:v -map 0:v -map 1:a -map 2:a -map 3:s -c:v libx264 -preset ultrafast -g 25 -s:v:1 160x120 -b:v:0 600k -b:v:1 200k " +
                     "-c:a aac -c:s webvtt -f hls -hls_time 2 -hls_list_size 0 -hls_playlist_type vod -master_pl_name master.m3u8 " +
                     "-var_stream_map \"v:0,s:0,agroup:aud,sgroup:subs v:1,agroup:aud a:0,agroup:aud,default:yes,language:jpn a:1,agroup:aud,language:eng\" \"" +
@@ -71,7 +63,7 @@ namespace ZenneLia.Tests
                 binding = app.UI(() => tile.GetType().GetField("currentHls", Private).GetValue(tile));
                 var saving = app.UI(() => (Task)Call(tile, "StartStreamSaveAsync", binding, selection, output));
                 app.WaitUntil(() => saving.IsCompleted, 20000);
-                string streams = Run("ffprobe", "-v error -show_entries stream=codec_type,height -of csv=p=0 \"" + output + "\"");
+                string streams = Tools.Run("ffprobe", "-v error -show_entries stream=codec_type,height -of csv=p=0 \"" + output + "\"");
                 Assert.Equal(new[] { "video,120", "audio", "subtitle" }, streams.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Replace("N/A", "").Trim(',')));
             }
         }

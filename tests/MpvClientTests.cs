@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -27,11 +26,8 @@ namespace ZenneLia.Tests
         {
             Directory.CreateDirectory(Folder);
             Clip = Path.Combine(Folder, "clip.mkv");
-            var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg",
-                "-nostdin -v error -f lavfi -i testsrc=duration=4:size=320x240:rate=25 -f lavfi -i sine=duration=4 " +
-                "-c:v mpeg4 -g 25 -c:a aac -shortest \"" + Clip + "\"") { UseShellExecute = false });
-            ffmpeg.WaitForExit();
-            Assert.Equal(0, ffmpeg.ExitCode);
+            Tools.Run("ffmpeg", "-nostdin -v error -f lavfi -i testsrc=duration=4:size=320x240:rate=25 -f lavfi -i sine=duration=4 " +
+                "-c:v mpeg4 -g 25 -c:a aac -shortest \"" + Clip + "\"");
             var ready = new ManualResetEventSlim();
             form = UiThread.Invoke(() =>
             {

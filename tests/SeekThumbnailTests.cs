@@ -30,8 +30,7 @@ namespace ZenneLia.Tests
         string Make(string name, string input)
         {
             string path = Path.Combine(Folder, name);
-            using (Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + input + " " + path) { UseShellExecute = false }))
-                ffmpeg.WaitForExit();
+            Tools.Run("ffmpeg", "-v error -y " + input + " " + path);
             return path;
         }
 

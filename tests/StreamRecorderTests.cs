@@ -55,7 +55,7 @@ namespace ZenneLia.Tests
             string folder = Path.Combine(directory, "hls");
             Directory.CreateDirectory(folder);
             string playlist = Path.Combine(folder, "index.m3u8");
-            Run("ffmpeg", "-hide_banner -loglevel error -f lavfi -i testsrc=size=160x120:rate=25 -f lavfi -i sine=frequency=440 -t 4 "
+            Tools.Run("ffmpeg", "-hide_banner -loglevel error -f lavfi -i testsrc=size=160x120:rate=25 -f lavfi -i sine=frequency=440 -t 4 "
                 + "-c:v libx264 -preset ultrafast -g 25 -c:a aac -f hls -hls_time 1 -hls_list_size 0 -hls_playlist_type vod \"" + playlist + "\"");
             if (live) File.WriteAllLines(playlist, File.ReadAllLines(playlist).Where(l => l != "#EXT-X-ENDLIST" && !l.StartsWith("#EXT-X-PLAYLIST-TYPE")));
             if (subtitles)
@@ -74,21 +74,11 @@ namespace ZenneLia.Tests
             return stream;
         }
 
-        static string Run(string tool, string arguments)
-        {
-            using (Process process = Process.Start(new ProcessStartInfo(tool, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-                return output;
-            }
-        }
 
         /// <summary>The format's duration and the stream types, as ffprobe reads the file.</summary>
         static (double Duration, string Streams) Probe(string path)
         {
-            string[] lines = Run("ffprobe", "-v error -show_entries format=duration:stream=codec_type -of default=nw=1:nk=1 \"" + path + "\"")
+            string[] lines = Tools.Run("ffprobe", "-v error -show_entries format=duration:stream=codec_type -of default=nw=1:nk=1 \"" + path + "\"")
                 .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             return (double.Parse(lines.Last(), CultureInfo.InvariantCulture), string.Join(",", lines.Take(lines.Length - 1)));
         }
@@ -139,7 +129,7 @@ namespace ZenneLia.Tests
             }
             var probe = Probe(output);
             Assert.Equal("audio", probe.Streams);
-            Assert.Contains("m4a", Run("ffprobe", "-v error -show_entries format=format_name -of default=nw=1:nk=1 \"" + output + "\""));
+            Assert.Contains("m4a", Tools.Run("ffprobe", "-v error -show_entries format=format_name -of default=nw=1:nk=1 \"" + output + "\""));
             Assert.InRange(probe.Duration, 3.5, 4.5);
         }
 

@@ -26,21 +26,11 @@ namespace ZenneLia.Tests
             string reference = Path.Combine(directory, "reference.mp4");
             string candidate = Path.Combine(directory, "candidate.mp4");
             const string tags = "-pix_fmt yuv420p -colorspace bt709 -color_primaries bt709 -color_trc bt709 -color_range tv";
-            Ffmpeg("-f lavfi -i testsrc=size=320x240:rate=25:duration=3 -c:v libx264 -crf 10 " + tags + " \"" + reference + "\"");
-            Ffmpeg("-i \"" + reference + "\" -c:v libx264 -crf 45 " + tags + " \"" + candidate + "\"");
+            Tools.Run("ffmpeg", "-hide_banner -loglevel error -y -f lavfi -i testsrc=size=320x240:rate=25:duration=3 -c:v libx264 -crf 10 " + tags + " \"" + reference + "\"");
+            Tools.Run("ffmpeg", "-hide_banner -loglevel error -y -i \"" + reference + "\" -c:v libx264 -crf 45 " + tags + " \"" + candidate + "\"");
             return (reference, candidate);
         }
 
-        static void Ffmpeg(string arguments)
-        {
-            using (Process process = Process.Start(new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -y " + arguments)
-                { UseShellExecute = false, RedirectStandardError = true }))
-            {
-                string error = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                Assert.True(process.ExitCode == 0, error);
-            }
-        }
 
         /// <summary>
         /// What MainForm.ReadComparisonState reports for the clips.
