@@ -12,12 +12,8 @@ namespace ZenneLia
     /// button and a close button. It never takes activation, and drops on any part of it reach the
     /// host through the form's own drag events.
     /// </summary>
-    internal sealed class PlayerOverlayWindow : Form
+    internal sealed class PlayerOverlayWindow : NoActivateForm
     {
-        const int WS_EX_TOOLWINDOW = 0x80;
-        const int WS_EX_NOACTIVATE = 0x08000000;
-        const int WM_MOUSEACTIVATE = 0x21;
-        const int MA_NOACTIVATE = 3;
 
         readonly Control timeline;
         readonly Control volume;
@@ -90,30 +86,6 @@ namespace ZenneLia
             badge.MouseUp += (s, e) => EndGrip();
             SetTileNumber(1);
             ResumeLayout(false);
-        }
-
-        protected override bool ShowWithoutActivation { get { return true; } }
-
-        protected override void SetVisibleCore(bool value)
-        {
-            if (value) NativeMethods.NoInputFocus(Handle);
-            base.SetVisibleCore(value);
-        }
-
-        protected override CreateParams CreateParams
-        {
-            get
-            {
-                CreateParams p = base.CreateParams;
-                if (Environment.OSVersion.Platform == PlatformID.Win32NT) p.ExStyle |= WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW;
-                return p;
-            }
-        }
-
-        protected override void WndProc(ref Message m)
-        {
-            if (m.Msg == WM_MOUSEACTIVATE) { m.Result = (IntPtr)MA_NOACTIVATE; return; }
-            base.WndProc(ref m);
         }
 
         /// <summary>Called every tick while the tile is hovered, so it changes only what differs.</summary>

@@ -87,6 +87,9 @@ namespace ZenneLia.Tests
         {
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("VALVIRIA_TEST_SETTINGS", Path.Combine(Folder, "settings"));
+            // Without a sound device the engine ends a file with sound as an error once its audio
+            // output fails; SDL's dummy output stands in.
+            Environment.SetEnvironmentVariable("SDL_AUDIODRIVER", "dummy");
         }
 
         /// <summary>A clip of testsrc with a sine tone; extra ffmpeg arguments go before the output.</summary>

@@ -93,8 +93,6 @@ namespace ZenneLia.Tests
                 // A last cue near the end keeps the clip whole under MakeClip's -shortest.
                 File.WriteAllText(embedded, "1\n00:00:00,000 --> 00:00:19,000\nEMBEDDED\n\n2\n00:00:19,000 --> 00:00:20,000\n-\n");
                 File.WriteAllText(external, "1\n00:00:00,000 --> 00:00:20,000\n外部字幕\n");
-                // Without a sound device the engine drops the audio track; SDL's dummy output stands in.
-                Environment.SetEnvironmentVariable("SDL_AUDIODRIVER", "dummy");
                 MainForm tile = Open(app, app.MakeClip("t.mkv", 20, "-f lavfi -i sine=frequency=880:duration=20 -i \"" + embedded
                     + "\" -map 0:v -map 1:a -map 2:a -map 3:s -c:s srt"));
                 app.UI(() => { tile.PerformPlayerAction("audio-next"); tile.PerformPlayerAction("subtitle-next"); return true; });
@@ -103,7 +101,6 @@ namespace ZenneLia.Tests
                 // A subtitle file alone goes to the active tile and is selected there.
                 app.UI(() => app.Host.AddFilesAsync(new[] { external }));
                 WaitEngine(tile, "sub-text", v => Equals(v, "外部字幕"));
-                Environment.SetEnvironmentVariable("SDL_AUDIODRIVER", null);
             }
         }
 
