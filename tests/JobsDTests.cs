@@ -122,7 +122,19 @@ namespace ZenneLia.Tests
                 app.WaitUntil(() => grid.Rows[1].Cells[5].Value as string != "—", 60000);
                 double ssim = app.UI(() => double.Parse((string)grid.Rows[1].Cells[5].Value, System.Globalization.CultureInfo.InvariantCulture));
                 Assert.InRange(ssim, 0.3, 0.999);
-                Assert.True(app.UI(() => find("測定CSVを保存").Enabled));
+
+                // The save dialog is modal: the tiles' windows hide while it is open and show again
+                // after it. Then a real click on 全再生 must reach the comparison window.
+                string csv = Path.Combine(app.Folder, "results.csv");
+                app.UI(() => window.BeginInvoke(new Action(((Button)find("測定CSVを保存")).PerformClick)));
+                app.WaitUntil(() => Application.OpenForms.OfType<Form>().Any(f => f.Visible && f.Text.StartsWith("測定結果をCSVへ保存")));
+                Tools.Run("xdotool", "sleep 1 key ctrl+a type \"" + csv + "\"");
+                Tools.Run("xdotool", "key Return");
+                app.WaitUntil(() => File.Exists(csv) && window.CanFocus);
+                System.Threading.Thread.Sleep(500);
+                var play = app.UI(() => { var b = find("全再生"); return b.PointToScreen(new System.Drawing.Point(b.Width / 2, b.Height / 2)); });
+                Tools.Run("xdotool", "mousemove " + play.X + " " + play.Y + " click 1");
+                app.WaitUntil(() => app.Host.ReadComparisonMedia().All(s => s.Player.IsPlaying), 10000);
             }
         }
     }
