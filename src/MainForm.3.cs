@@ -309,9 +309,12 @@ internal sealed partial class MainForm : Form, IMessageFilter {
         int decoderSnapshot = decoderRequestVersion;
         int decoderObservation = decoderObservationVersion;
         var extra = await Task.WhenAll(GetOptionalAsync("edition-list"), GetOptionalAsync("current-edition"),
-            GetOptionalAsync("hwdec-current"), GetOptionalAsync("current-tracks/video/codec"), GetOptionalAsync("current-tracks/video/decoder-desc"));
+            GetOptionalAsync("hwdec-current"), GetOptionalAsync("current-tracks/video/codec"), GetOptionalAsync("current-tracks/video/decoder-desc"),
+            GetOptionalAsync("pause"));
         if (generation != loadGeneration || closing) return;
-        editions = Dictionaries(extra[0]); currentEdition = extra[1] == null ? -1 : (int)Number(extra[1], -1);
+        // The engine's pause is read here too: a load that leaves it unchanged (after 停止 or a
+        // failed file) raises no pause change.
+        editions = Dictionaries(extra[0]); currentEdition = extra[1] == null ? -1 : (int)Number(extra[1], -1); paused = Bool(extra[5]);
         if (decoderSnapshot == decoderRequestVersion && decoderObservation == decoderObservationVersion && !decoderSwitching) {
             hardwareDecoder = extra[2] == null ? "—" : Convert.ToString(extra[2]);
             videoCodec = extra[3] == null ? "" : Convert.ToString(extra[3]);
@@ -358,6 +361,8 @@ internal sealed partial class MainForm : Form, IMessageFilter {
     }
     Task<object> Get(string property) => Send("get_property", property);
     Task Set(string property, object value) => Send("set_property", property, value);
+    // With "weak", mpv does nothing at either end of the playlist, but answers with an error there.
+    async Task StepPlaylistAsync(string command) { try { await Send(command, "weak"); } catch (MpvCommandException) { } }
 
     /// <summary>
     /// Cancellation is dropped silently. Other errors go to the status line. If the engine is not
@@ -460,9 +465,8 @@ internal sealed partial class MainForm : Form, IMessageFilter {
             case "home": ActTask(() => SeekAsync(0)); break;
             // The seek stops 0.1 s short of the duration so it lands inside the file.
             case "end": ActTask(() => SeekAsync(Math.Max(0, duration - 0.1))); break;
-            // With "weak", mpv does nothing at either end of the playlist.
-            case "next": ActTask(() => Send("playlist-next", "weak")); break;
-            case "previous": ActTask(() => Send("playlist-prev", "weak")); break;
+            case "next": ActTask(() => StepPlaylistAsync("playlist-next")); break;
+            case "previous": ActTask(() => StepPlaylistAsync("playlist-prev")); break;
             case "frame-forward": ActTask(() => Send("frame-step")); break;
             case "frame-back": ActTask(() => Send("frame-back-step")); break;
             case "set-a": SetA(); break;

@@ -61,7 +61,8 @@ namespace ZenneLia.Tests
         {
             using (var app = new AppHost())
             {
-                MainForm tile = StartPaused(app, app.MakeClip("clip.mkv", 10));
+                string clip = app.MakeClip("clip.mkv", 10);
+                MainForm tile = StartPaused(app, clip);
                 Key(app, tile, Keys.Home);
                 app.WaitUntil(() => tile.ReadComparisonState().Position < 0.05);
                 Key(app, tile, Keys.Right);
@@ -77,6 +78,21 @@ namespace ZenneLia.Tests
                 app.WaitUntil(() => Math.Abs(tile.ReadComparisonState().Position - 4) < 0.05);
                 Key(app, tile, Keys.Space);
                 app.WaitUntil(() => !tile.ReadComparisonState().Paused && tile.ReadComparisonState().Position > 4.3);
+
+                // 停止, then an entry that is no video and the clip: the clip plays and the tile says so.
+                // N on the last entry does nothing and shows no error.
+                app.UI(() => { tile.HostedMenuItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "再生").DropDownItems
+                    .OfType<ToolStripMenuItem>().Single(i => i.Text == "停止").PerformClick(); return true; });
+                app.WaitUntil(() => !tile.ReadComparisonState().Available);
+                string broken = System.IO.Path.Combine(app.Folder, "broken.mkv");
+                System.IO.File.WriteAllBytes(broken, new byte[4096]);
+                app.UI(() => tile.AppendTileFilesAsync(new[] { broken, clip }));
+                app.WaitUntil(() => tile.ReadComparisonState().Available && tile.ReadComparisonState().Position > 0.2);
+                Assert.False(State(app, tile).Paused);
+                Key(app, tile, Keys.N);
+                Thread.Sleep(1000);
+                Assert.DoesNotContain(app.UI(() => All(tile).OfType<Label>().Select(l => l.Text).ToArray()), t => t.StartsWith("再生エンジンがコマンド"));
+                Assert.False(State(app, tile).Paused);
             }
         }
 
