@@ -84,7 +84,8 @@ sealed partial class MainForm : Form, IMessageFilter {
     }
     async Task ScreenshotAsync() {
         if (!mediaLoaded) return;
-        string directory = settings.ScreenshotDirectory;
+        // The folder is read from the store: another tile may have chosen a new one.
+        string directory = store.Load().ScreenshotDirectory;
         if (string.IsNullOrWhiteSpace(directory)) directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "ZenneLia");
         Directory.CreateDirectory(directory);
         string stem = SafeFileName(Path.GetFileNameWithoutExtension(currentPath));

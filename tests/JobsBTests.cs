@@ -146,15 +146,21 @@ namespace ZenneLia.Tests
         }
 
         [Fact]
-        public void AScreenshotLandsAsAPngOfTheFrameInTheChosenFolder()
+        public void AScreenshotLandsAsAPngOfTheFrameInTheFolderLastChosen()
         {
             using (var app = new AppHost())
             {
-                string folder = Path.Combine(app.Folder, "shots");
-                Assert.True(new SettingsStore(Path.Combine(app.Folder, "settings")).Update(s => s.ScreenshotDirectory = folder));
-                MainForm tile = Open(app, app.MakeClip("s.mkv", 20));
-                app.UI(() => { tile.PerformPlayerAction("screenshot"); return true; });
-                app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "s_*.png").Length == 1);
+                var store = new SettingsStore(Path.Combine(app.Folder, "settings"));
+                string first = Path.Combine(app.Folder, "first"), folder = Path.Combine(app.Folder, "shots");
+                Assert.True(store.Update(s => s.ScreenshotDirectory = first));
+                app.Start(app.MakeClip("s.mkv", 20), app.MakeClip("t.mkv", 20));
+                app.WaitUntil(() => app.Host.ReadComparisonMedia().Count(s => s.Available) == 2);
+                MainForm second = app.UI(() => app.Host.ReadComparisonMedia()[1].Player);
+                // A folder chosen after both tiles opened is stored, as a choice in any tile stores it;
+                // the second tile's shot goes there.
+                Assert.True(store.Update(s => s.ScreenshotDirectory = folder));
+                app.UI(() => { second.PerformPlayerAction("screenshot"); return true; });
+                app.WaitUntil(() => Directory.Exists(folder) && Directory.GetFiles(folder, "t_*.png").Length == 1);
                 Thread.Sleep(300);
                 string shot = Directory.GetFiles(folder)[0];
                 using (var image = new Bitmap(shot))
