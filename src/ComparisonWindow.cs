@@ -100,8 +100,8 @@ internal sealed class ComparisonWindow : Form {
 		Shown+=delegate{NativeMethods.DarkTitle(Handle);RefreshMedia();timer.Start();};
 		SizeChanged+=delegate{ status.MaximumSize=qualityStatus.MaximumSize=new Size(Math.Max(350,ClientSize.Width-34),0); };
 		// The 250 ms tick refreshes the table. A continuous measurement starts only once
-		// nextMeasurement has passed.
-		timer.Tick+=delegate{RefreshMedia(); if(continuous.Checked && DateTime.UtcNow>=nextMeasurement) RunQuality();};
+		// nextMeasurement has passed, and not while an offset is being typed.
+		timer.Tick+=delegate{RefreshMedia(); if(continuous.Checked && DateTime.UtcNow>=nextMeasurement && !grid.IsCurrentCellInEditMode) RunQuality();};
 		// The flag is set first so handlers that run during teardown return early. Cancelling
 		// lifetime also cancels the linked operation and measurement tokens.
 		FormClosing+=delegate{windowClosing=true;timer.Stop();lifetime.Cancel();if(operation!=null)operation.Cancel();CancelMeasurement(false);qualityService.Dispose();};

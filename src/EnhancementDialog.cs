@@ -108,7 +108,7 @@ internal sealed class EnhancementDialog : Form {
     var row=new FlowLayoutPanel{AutoSize=true,WrapContents=false,Margin=new Padding(12,0,0,3)};
     row.Controls.Add(new Label{Text=title,Width=200,Height=26,TextAlign=ContentAlignment.MiddleLeft});
     var track=new TrackBar{Minimum=min,Maximum=max,Width=290,Height=28,AutoSize=false,TickStyle=TickStyle.None,SmallChange=1,LargeChange=10};
-    var number=new Label{Width=45,Height=26,TextAlign=ContentAlignment.MiddleRight}; sliders.Add(key,track); numbers.Add(key,number); row.Controls.Add(track); row.Controls.Add(number); parent.Controls.Add(row);
+    var number=new Label{Width=45,Height=26,TextAlign=ContentAlignment.MiddleRight,Text=track.Value.ToString(CultureInfo.InvariantCulture)}; sliders.Add(key,track); numbers.Add(key,number); row.Controls.Add(track); row.Controls.Add(number); parent.Controls.Add(row);
     track.ValueChanged += delegate { number.Text=track.Value.ToString(CultureInfo.InvariantCulture); Edit(key,track.Value); };
   }
   private void Choice(FlowLayoutPanel parent,string key,string title,string[] items) {

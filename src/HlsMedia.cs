@@ -378,15 +378,17 @@ namespace ZenneLia
         }
         private static string ExpandVariables(string value, IDictionary<string, string> variables)
         {
-            // Each pass can multiply the length, so the size check runs after every pass and not
-            // only at the end.
+            // Each pass can multiply the length, so the size check runs at every replacement,
+            // before the pass has built its result, and not only at the end.
             for (int i = 0; i < 12 && VariablePattern.IsMatch(value); i++)
             {
+                long length = value.Length;
                 value = VariablePattern.Replace(value, match => {
                     string replacement; if (!variables.TryGetValue(match.Groups[1].Value, out replacement)) throw new HlsException("HLS の参照変数が定義されていません。");
+                    length += replacement.Length - match.Length;
+                    if (length > MaximumManifestBytes) throw new HlsException("HLS の変数展開が大きすぎます。");
                     return replacement;
                 });
-                if (value.Length > MaximumManifestBytes) throw new HlsException("HLS の変数展開が大きすぎます。");
             }
             if (VariablePattern.IsMatch(value)) throw new HlsException("HLS の変数定義が循環しています。");
             return value;

@@ -300,8 +300,10 @@ internal sealed partial class MainForm : Form, IMessageFilter {
   if(generation!=loadGeneration||closing)return;
   // The new title starts in the same paused or playing state as the current one.
   options["pause"]=paused?"yes":"no";
-  // Create the target before retiring the old entry.
-  await Send("loadfile",source.MpvUrl,"insert-at",index,options);
+  // Create the target before retiring the old entry. Without insert-at, it is appended and moved
+  // into the old entry's slot below.
+  if(loadFileHasIndex)await Send("loadfile",source.MpvUrl,"insert-at",index,options);
+  else await Send("loadfile",source.MpvUrl,"append",options);
   var merged=Dictionaries(await Get("playlist"));
   // The inserted entry is the one with a new id and this URL, which is found the same way as in
   // LoadInputAsync.
@@ -313,6 +315,7 @@ internal sealed partial class MainForm : Form, IMessageFilter {
   // the playlist.
   if(generation!=loadGeneration||closing){if(!closing)await RemovePlaylistEntryAsync(insertedId);return;}
   int mergedIndex=merged.IndexOf(inserted);
+  if(!loadFileHasIndex&&mergedIndex!=index){await Send("playlist-move",mergedIndex,index);mergedIndex=index;}
   try{await Send("playlist-play-index",mergedIndex);}
   catch{await RemovePlaylistEntryAsync(insertedId);throw;}
   await RemovePlaylistEntryAsync(oldId);

@@ -247,7 +247,7 @@ namespace ZenneLia {
           insertedId = (long)Number(Value(inserted_entry, "id"), -1); inserted = true;
           // If superseded after inserting, only the inserted entry and its binding are undone. No
           // mpv call is made while closing.
-          if (generation != loadGeneration || closing) { if (!closing) await RemovePlaylistEntryAsync(insertedId); hlsBindings.Remove(replacement.PlaybackUrl); return; }
+          if (generation != loadGeneration || closing) { if (!closing) await RemovePlaylistEntryAsync(insertedId); if (replacement.PlaybackUrl != previous.PlaybackUrl) hlsBindings.Remove(replacement.PlaybackUrl); else hlsBindings[previous.PlaybackUrl] = previous; return; }
           int targetPosition = afterEntries.IndexOf(inserted_entry);
           // Without insert-at, the appended entry is moved into the old entry's slot.
           if (!loadFileHasIndex && targetPosition != index) { await Send("playlist-move", targetPosition, index); targetPosition = index; }

@@ -123,6 +123,16 @@ namespace ZenneLia.Tests
                 double ssim = app.UI(() => double.Parse((string)grid.Rows[1].Cells[5].Value, System.Globalization.CultureInfo.InvariantCulture));
                 Assert.InRange(ssim, 0.3, 0.999);
 
+                // With continuous measurement on, an offset being typed stays in its editor when the
+                // next measurement falls due, 5 s after the last one ended.
+                var continuous = app.UI(() => all(window).OfType<CheckBox>().Single(c => c.Text.StartsWith("連続")));
+                app.UI(() => continuous.Checked = true);
+                app.WaitUntil(() => find("現在位置を測定").Enabled, 60000);
+                app.UI(() => { grid.CurrentCell = grid.Rows[1].Cells[1]; grid.BeginEdit(true); return grid.EditingControl.Text = "0.5"; });
+                System.Threading.Thread.Sleep(6000);
+                Assert.True(app.UI(() => grid.IsCurrentCellInEditMode && grid.EditingControl.Text == "0.5"));
+                app.UI(() => { grid.CancelEdit(); grid.EndEdit(); continuous.Checked = false; return 0; });
+
                 // The save dialog is modal: the tiles' windows hide while it is open and show again
                 // after it. Then a real click on 全再生 must reach the comparison window.
                 string csv = Path.Combine(app.Folder, "results.csv");
