@@ -245,8 +245,8 @@ namespace ZenneLia {
           var inserted_entry = afterEntries.FirstOrDefault(e => !beforeIds.Contains((long)Number(Value(e, "id"), -1)) && StringValue(e, "filename", "") == replacement.PlaybackUrl);
           if (inserted_entry == null) throw new InvalidOperationException("HLSの選択をプレイリストに反映できませんでした。");
           insertedId = (long)Number(Value(inserted_entry, "id"), -1); inserted = true;
-          // If superseded after inserting, only the inserted entry and its binding are undone. No
-          // mpv call is made while closing.
+          // If superseded after inserting, only the inserted entry and its binding are undone; with
+          // an identical URL the previous binding is put back. No mpv call is made while closing.
           if (generation != loadGeneration || closing) { if (!closing) await RemovePlaylistEntryAsync(insertedId); if (replacement.PlaybackUrl != previous.PlaybackUrl) hlsBindings.Remove(replacement.PlaybackUrl); else hlsBindings[previous.PlaybackUrl] = previous; return; }
           int targetPosition = afterEntries.IndexOf(inserted_entry);
           // Without insert-at, the appended entry is moved into the old entry's slot.
