@@ -119,6 +119,10 @@ namespace ZenneLia.Tests
         /// <summary>Runs on the UI thread.</summary>
         internal T UI<T>(Func<T> action) => (T)Host.Invoke(action);
 
+        /// <summary>Calls a window's private method, as its menu or dialog does.</summary>
+        internal static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target, args);
+
         /// <summary>Polls on the UI thread until the condition holds, or fails after the timeout.</summary>
         internal void WaitUntil(Func<bool> condition, int milliseconds = 40000)
         {

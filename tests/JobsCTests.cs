@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -57,10 +56,10 @@ namespace ZenneLia.Tests
                 Assert.InRange(disc.Duration, 2, 4);
                 // Choosing タイトル 1 from the disc title menu plays that title, on this engine too
                 // (loadfile without its index form).
-                var switching = app.UI(() => (Task)Call(disc.Player, "SelectDiscTitleAsync", 0));
+                var switching = app.UI(() => (Task)AppHost.Call(disc.Player, "SelectDiscTitleAsync", 0));
                 app.WaitUntil(() => switching.IsCompleted);
                 Assert.Null(switching.Exception);
-                var path = app.UI(() => (Task<object>)Call(disc.Player, "Get", "path"));
+                var path = app.UI(() => (Task<object>)AppHost.Call(disc.Player, "Get", "path"));
                 Assert.True(path.Wait(5000));
                 Assert.Equal("dvd://0", path.Result);
                 app.WaitUntil(() => All(app.Host).OfType<EmptySurface>().Any(e =>
@@ -99,9 +98,6 @@ namespace ZenneLia.Tests
             while (!old.IsDisposed) { Assert.True(clock.ElapsedMilliseconds < 10000, "window did not close"); System.Threading.Thread.Sleep(100); }
             app.Start();
         }
-
-        static object Call(object target, string method, params object[] args) =>
-            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
 
         static ToolStripMenuItem Item(IEnumerable<ToolStripItem> items, string text)
         {

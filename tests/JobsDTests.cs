@@ -15,10 +15,6 @@ namespace ZenneLia.Tests
     {
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
-        static object Call(object target, string method, params object[] args) =>
-            target.GetType().GetMethod(method, Private).Invoke(target, args);
-
-
         static bool SubtitleSelected(Task<object> title)
         {
             try { return title.Wait(3000) && title.Result != null; }
@@ -41,7 +37,7 @@ namespace ZenneLia.Tests
                     Path.Combine(app.Folder, "stream_%v.m3u8") + "\"");
                 app.Start();
                 MainForm tile = app.UI(() => app.Host.ActivePlayer);
-                app.UI(() => Call(tile, "OpenHlsAsync", new HlsOpenRequest { Input = master }, false));
+                app.UI(() => AppHost.Call(tile, "OpenHlsAsync", new HlsOpenRequest { Input = master }, false));
                 app.WaitUntil(() => tile.IsPlaying);
 
                 object binding = app.UI(() => tile.GetType().GetField("currentHls", Private).GetValue(tile));
@@ -50,10 +46,10 @@ namespace ZenneLia.Tests
                     VariantIndex = session.Manifest.Variants.Single(v => v.Height == 120).Index,
                     AudioRenditionId = session.Manifest.Renditions.Single(r => r.Language == "eng").Id,
                     SubtitleRenditionId = session.Manifest.Renditions.Single(r => r.Type == "SUBTITLES").Id };
-                app.UI(() => Call(tile, "SelectHlsRenditionAsync", binding, selection));
+                app.UI(() => AppHost.Call(tile, "SelectHlsRenditionAsync", binding, selection));
                 // The engine is asked off the UI thread, whose context the reply continues on.
                 var clock = Stopwatch.StartNew();
-                while (!SubtitleSelected(app.UI(() => (Task<object>)Call(tile, "Get", "current-tracks/sub/title"))))
+                while (!SubtitleSelected(app.UI(() => (Task<object>)AppHost.Call(tile, "Get", "current-tracks/sub/title"))))
                 {
                     Assert.True(clock.ElapsedMilliseconds < 15000, "no subtitle track");
                     System.Threading.Thread.Sleep(200);
@@ -61,7 +57,7 @@ namespace ZenneLia.Tests
 
                 string output = Path.Combine(app.Folder, "saved.mkv");
                 binding = app.UI(() => tile.GetType().GetField("currentHls", Private).GetValue(tile));
-                var saving = app.UI(() => (Task)Call(tile, "StartStreamSaveAsync", binding, selection, output));
+                var saving = app.UI(() => (Task)AppHost.Call(tile, "StartStreamSaveAsync", binding, selection, output));
                 app.WaitUntil(() => saving.IsCompleted, 20000);
                 string streams = Tools.Run("ffprobe", "-v error -show_entries stream=codec_type,height -of csv=p=0 \"" + output + "\"");
                 Assert.Equal(new[] { "video,120", "audio", "subtitle" }, streams.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Replace("N/A", "").Trim(',')));
