@@ -389,8 +389,7 @@ namespace ZenneLia
             if (recent.Count == 0) { recentMenu.DropDownItems.Add(new ToolStripMenuItem("履歴はありません") { Enabled = false }); return; }
             foreach (string path in recent)
             {
-                string captured = path;
-                var item = MenuItem(Path.GetFileName(path), delegate { ActTask(() => OpenPathsAsync(new[] { captured }, false)); }, null);
+                var item = MenuItem(Path.GetFileName(path), delegate { ActTask(() => OpenPathsAsync(new[] { path }, false)); }, null);
                 item.ToolTipText = path;
                 recentMenu.DropDownItems.Add(item);
             }

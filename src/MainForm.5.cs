@@ -29,11 +29,11 @@ sealed partial class MainForm : Form, IMessageFilter {
         foreach (var t in this.tracks.Where(delegate(Dictionary<string, object> item) { return StringValue(item, "type", "") == "sub"; })) {
             // These are per-iteration locals, so each menu item's closure keeps its own track id.
             int sid = (int)Number(Value(t, "id"),0);
-            var track = MenuItem(TrackName(t), delegate {
+            var item = MenuItem(TrackName(t), delegate {
                 ActTask(async delegate { await Set("sid", sid); await Set("sub-visibility", true); });
             });
-            track.Checked = Bool(Value(t, "selected"));
-            subtitleMenu.DropDownItems.Add(track);
+            item.Checked = Bool(Value(t, "selected"));
+            subtitleMenu.DropDownItems.Add(item);
         }
         subtitleMenu.DropDownItems.Add(new ToolStripSeparator());
         subtitleMenu.DropDownItems.Add(MenuItem("字幕を0.1秒遅らせる", delegate {
@@ -136,11 +136,11 @@ sealed partial class MainForm : Form, IMessageFilter {
         }
         // The minimum is capped at the work area so a small screen can still hold the window.
         MinimumSize = new Size(Math.Min(D(860), wa.Width), Math.Min(D(480), wa.Height));
-        float savedDpi; using (Graphics g = CreateGraphics()) savedDpi = g.DpiX;
+        float currentDpi; using (Graphics g = CreateGraphics()) currentDpi = g.DpiX;
         // Rescales the saved size from the DPI it was saved at. For example, 1000 px saved at 96
         // DPI and restored at 144 becomes 1500, then is clamped to the work area. The floor of 48
         // keeps a zero or missing WindowDpi from dividing by zero.
-        double dpiScale = savedDpi / Math.Max(48.0, settings.WindowDpi);
+        double dpiScale = currentDpi / Math.Max(48.0, settings.WindowDpi);
         int width = Math.Max(MinimumSize.Width, Math.Min(wa.Width, (int)Math.Round(settings.WindowWidth * dpiScale)));
         int height = Math.Max(MinimumSize.Height, Math.Min(wa.Height, (int)Math.Round(settings.WindowHeight * dpiScale)));
         int x = settings.WindowX == int.MinValue ? wa.Left + (wa.Width - width) / 2 : settings.WindowX;
@@ -263,13 +263,13 @@ sealed partial class MainForm : Form, IMessageFilter {
             bool moved = cursor != lastMouse;
             if (moved) { lastActivity = DateTime.UtcNow; lastMouse = cursor; }
             bool menuOpen = menu.Items.OfType<ToolStripMenuItem>().Any(delegate(ToolStripMenuItem m) { return m.DropDown.Visible; });
-            bool gearOpen = videoMenu.Visible;
+            bool contextMenuOpen = videoMenu.Visible;
             bool overBar = controlsShown && footer.RectangleToScreen(footer.ClientRectangle).Contains(cursor);
-            // Controls stay shown while the pointer moves, a menu or the gear menu is open, the
+            // Controls stay shown while the pointer moves, a menu or the context menu is open, the
             // pointer is over the bar, a slider holds capture, the window lacks focus, or nothing
             // is loaded.
-            bool hover = moved || menuOpen || gearOpen || overBar || timeline.Capture || volume.Capture || !ContainsFocus || !mediaLoaded;
-            if (hover) SetControlsVisible(true);
+            bool keepShown = moved || menuOpen || contextMenuOpen || overBar || timeline.Capture || volume.Capture || !ContainsFocus || !mediaLoaded;
+            if (keepShown) SetControlsVisible(true);
             else if ((DateTime.UtcNow - lastActivity).TotalSeconds > 2.5) SetControlsVisible(false);
         }
         // A status message stays on screen until statusUntil. After that the idle summary is

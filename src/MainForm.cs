@@ -271,8 +271,7 @@ internal sealed partial class MainForm : Form, IMessageFilter
         CheckComparison(generation, engineGeneration, token);
         // The position actually reached is read back and returned, because it can differ from the
         // requested target.
-        double observed = await ReadComparisonPositionAsync(generation, engineGeneration, token);
-        position = observed;
+        position = await ReadComparisonPositionAsync(generation, engineGeneration, token);
         speed = settings.Speed = 1.0;
         UpdateTime(); RefreshControls();
         return position;
