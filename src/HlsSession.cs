@@ -784,7 +784,7 @@ namespace ZenneLia
                     (r.Type == "CLOSED-CAPTIONS" && captionGroups.Contains(r.GroupId))).Select(x => x.TagLine));
             }
             var builder = new StringBuilder();
-            var redirectedTag = false;
+            var pendingStreamInf = false;
             // When a lease has ended, a media playlist drops its low-latency reload tags and gains
             // EXT-X-ENDLIST, so the player finishes instead of polling.
             var drainedLive = !manifest.IsMaster && lease != null && lease.EndOfInput.IsCancellationRequested;
@@ -805,7 +805,7 @@ namespace ZenneLia
                 {
                     // This is set even when the tag is skipped below. That way its following URI
                     // line is also treated as a variant URI and dropped through keptUriLines.
-                    redirectedTag = true;
+                    pendingStreamInf = true;
                     if (keptVariantLines != null && !keptVariantLines.Contains(index)) continue;
                     var attributes = HlsMedia.ParseAttributes(HlsMedia.AfterColon(line));
                     // With subtitles off, the SUBTITLES attribute is removed so the variant does
@@ -829,12 +829,12 @@ namespace ZenneLia
                 }
                 if (line[0] != '#')
                 {
-                    var mediaSelected = redirectedTag;
-                    redirectedTag = false;
-                    if (!mediaSelected || keptUriLines == null || keptUriLines.Contains(index))
+                    var isVariantUri = pendingStreamInf;
+                    pendingStreamInf = false;
+                    if (!isVariantUri || keptUriLines == null || keptUriLines.Contains(index))
                     {
                         builder.AppendLine(Register(HlsMedia.Resolve(manifest.SourceUri, line),
-                            mediaSelected ? ResourceKind.Playlist : (subtitlePlaylist ? ResourceKind.SubtitleSegment : ResourceKind.Segment), manifest.Variables, null, null, unique: false,
+                            isVariantUri ? ResourceKind.Playlist : (subtitlePlaylist ? ResourceKind.SubtitleSegment : ResourceKind.Segment), manifest.Variables, null, null, unique: false,
                             includeSegmentedSubtitles: true, subtitleElapsedSeconds: subtitlePlaylist ? subtitleElapsed : (double?)null, subtitleAnchor: subtitleAnchor, lease: lease));
                         // The n-th URI line starts at the sum of the first n segment durations.
                         // For example, durations 4, 4, 4 give elapsed 0, 4 and 8.
@@ -890,7 +890,7 @@ namespace ZenneLia
                 // limit is 8 MB.
                 using (var file = new FileStream(uri.LocalPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 32768, true))
                 {
-                    var bytes = await ReadBoundedAsync(file, 8 * 1024 * 1024, cancellationToken).ConfigureAwait(false);
+                    var bytes = await ReadBoundedAsync(file, HlsMedia.MaximumManifestBytes, cancellationToken).ConfigureAwait(false);
                     return new FetchedText { Text = DecodeManifest(bytes), FinalUri = uri };
                 }
             }
@@ -900,7 +900,7 @@ namespace ZenneLia
                 if (textStatus < 200 || textStatus >= 300) throw new HlsException("HLS プレイリストを取得できませんでした（HTTP " + textStatus.ToString() + "）。URL の有効期限やアクセス権を確認してください。");
                 using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 {
-                    var bytes = await ReadBoundedAsync(stream, 8 * 1024 * 1024, cancellationToken).ConfigureAwait(false);
+                    var bytes = await ReadBoundedAsync(stream, HlsMedia.MaximumManifestBytes, cancellationToken).ConfigureAwait(false);
                     // The final URI after redirects is returned so relative references resolve
                     // against where the text came from.
                     return new FetchedText { Text = DecodeManifest(bytes), FinalUri = response.RequestMessage.RequestUri };
@@ -1053,8 +1053,8 @@ namespace ZenneLia
             var buffer = new byte[16384]; int count = 0;
             while (count < buffer.Length)
             {
-                var value = await stream.ReadAsync(buffer, count, 1, cancellationToken).ConfigureAwait(false);
-                if (value == 0) return null; count += value;
+                var read = await stream.ReadAsync(buffer, count, 1, cancellationToken).ConfigureAwait(false);
+                if (read == 0) return null; count += read;
                 if (count >= 4 && buffer[count - 4] == 13 && buffer[count - 3] == 10 && buffer[count - 2] == 13 && buffer[count - 1] == 10) return Encoding.ASCII.GetString(buffer, 0, count - 4);
             }
             throw new HlsException("HTTP リクエストが長すぎます。");
