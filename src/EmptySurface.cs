@@ -116,8 +116,8 @@ namespace ZenneLia
             // measurement is single-line.
             string sample = "あAg " + (text ?? "").Replace('\r', ' ').Replace('\n', ' ');
             int measured = TextRenderer.MeasureText(graphics, sample, font, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Height;
-            int reservedDescender = (int)Math.Ceiling(font.GetHeight(graphics));
-            return Math.Max(measured, reservedDescender) + Math.Max(4, ControlMetrics.Pixels(6, scale));
+            int fontHeight = (int)Math.Ceiling(font.GetHeight(graphics));
+            return Math.Max(measured, fontHeight) + Math.Max(4, ControlMetrics.Pixels(6, scale));
         }
 
         void DrawCompact(Graphics graphics, Rectangle area, float scale, bool showProgress, int barHeight, int gap, TextFormatFlags flags)

@@ -19,7 +19,7 @@ namespace ZenneLia
     /// </summary>
     internal sealed class MpvClient : IDisposable
     {
-        // The same test as Program.IsWindows, which stays out of the build until its window can be built.
+        // The same test as Program.IsWindows.
         static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
 
         // Every property MainForm.HandleProperty reacts to. The media information is read on demand.

@@ -1083,8 +1083,8 @@ namespace ZenneLia
             // DragEventArgs holds screen coordinates, which PlayerAt expects.
             e.Effect = DragDropEffects.None;
             if (closing || !Enabled) { ClearDragTarget(); return; }
-            Point client = new Point(e.X, e.Y);
-            MainForm destination = PlayerAt(client);
+            Point screen = new Point(e.X, e.Y);
+            MainForm destination = PlayerAt(screen);
             MainForm source = DragSource(e.Data);
             if (source != null)
             {
@@ -1105,7 +1105,7 @@ namespace ZenneLia
             // Subtitles need a tile to go into, so subtitle-only drops outside any tile are
             // refused.
             if (subtitlesOnly && destination == null) { ClearDragTarget(); return; }
-            bool centerReplace = destination != null && VideoInputWindow.DropReplaceBounds(destination.TileVideoBounds).Contains(client);
+            bool centerReplace = destination != null && VideoInputWindow.DropReplaceBounds(destination.TileVideoBounds).Contains(screen);
             fileDropActive = true;
             fileDragLeaving = false;
             fileDragLastSeen = DateTime.UtcNow;

@@ -253,7 +253,7 @@ namespace ZenneLia
         /// Non-finite values become 0. Others are clamped to 0 and to the largest number of seconds
         /// a TimeSpan holds.
         /// </summary>
-        static double SafeTime(double seconds) { if (!PlayerTime.IsFinite(seconds)) return 0; double min = 0, max = TimeSpan.MaxValue.TotalSeconds; return Math.Max(min, Math.Min(max, seconds)); }
+        static double SafeTime(double seconds) { if (!PlayerTime.IsFinite(seconds)) return 0; return Math.Max(0, Math.Min(TimeSpan.MaxValue.TotalSeconds, seconds)); }
         static double? SafeMarker(double? seconds) { return seconds.HasValue && PlayerTime.IsFinite(seconds.Value) && seconds.Value >= 0 ? seconds : null; }
 
         protected override AccessibleObject CreateAccessibilityInstance() { return new TimelineAccessibleObject(this); }
