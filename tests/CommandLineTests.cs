@@ -5,7 +5,7 @@ using Xunit;
 namespace ZenneLia.Tests
 {
     [Collection("app")]
-    public class PlayerJobsTests
+    public class CommandLineTests
     {
         [Fact]
         public void FilesOnTheCommandLineOpenAsTilesAndPlay()

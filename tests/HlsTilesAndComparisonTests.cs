@@ -11,7 +11,7 @@ namespace ZenneLia.Tests
 {
     /// <summary>HLS choice and saving, three tiles with their layouts, and the comparison window, as the window runs them.</summary>
     [Collection("app")]
-    public class JobsDTests
+    public class HlsTilesAndComparisonTests
     {
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 

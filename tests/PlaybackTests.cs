@@ -10,7 +10,7 @@ namespace ZenneLia.Tests
 {
     /// <summary>Opening by a drop, the transport keys, the playlist panel and the A–B loop.</summary>
     [Collection("app")]
-    public class JobsATests
+    public class PlaybackTests
     {
         static MainForm Tile(AppHost app, int index = 0) => app.UI(() => app.Host.ReadComparisonMedia()[index].Player);
 

@@ -9,9 +9,9 @@ using Xunit;
 
 namespace ZenneLia.Tests
 {
-    /// <summary>Helper B's jobs, each on a generated clip in the program's window.</summary>
+    /// <summary>Volume, zoom, speed and rotation, tracks, chapters, window modes, a screenshot, the decoder switch and the upscaling menu, each on a generated clip in the program's window.</summary>
     [Collection("app")]
-    public class JobsBTests
+    public class PlayerActionTests
     {
         static MainForm Open(AppHost app, string clip)
         {

@@ -14,7 +14,7 @@ namespace ZenneLia.Tests
     /// dropped on the window; help and version. All through the program's window.
     /// </summary>
     [Collection("app")]
-    public class JobsCTests
+    public class RestartDiscAndHelpTests
     {
         [Fact]
         public void ResumeRecentFilesAndSettingsSurviveARestart()
