@@ -26,9 +26,9 @@ internal sealed partial class MainForm : Form, IMessageFilter {
   hwMenuItem.DropDownItems.Clear();
   foreach (var m in HardwareDecodeModes.SupportedModes) {
    string mode=m;
-   var i=MenuItem(HardwareDecodeModes.DisplayName(mode),delegate {ActTask(delegate{return SetHardwareDecoderAsync(mode);});},null);
-   i.Checked=settings.HardwareDecoderMode==mode;
-   hwMenuItem.DropDownItems.Add(i);
+   var item=MenuItem(HardwareDecodeModes.DisplayName(mode),delegate {ActTask(delegate{return SetHardwareDecoderAsync(mode);});},null);
+   item.Checked=settings.HardwareDecoderMode==mode;
+   hwMenuItem.DropDownItems.Add(item);
   }
   hwMenuItem.DropDownItems.Add(new ToolStripSeparator());
   hwMenuItem.DropDownItems.Add(new ToolStripMenuItem("現在: "+(mediaLoaded&&HasSelectedVideo&&!decoderSwitching?HardwareDecodeModes.DescribeActual(hardwareDecoder,settings.HardwareDecoderMode):DecoderStatusText())){Enabled=false});
@@ -177,9 +177,9 @@ internal sealed partial class MainForm : Form, IMessageFilter {
  }
 
  private async Task ReadEngineCapabilitiesAsync() {
-  string[] commands=Objects(await Get("options")).Select(v=>Convert.ToString(v,CultureInfo.InvariantCulture)).ToArray();
-  supportsDvd=commands.Contains("dvd-device");
-  supportsBluRay=commands.Contains("bluray-device");
+  string[] optionNames=Objects(await Get("options")).Select(v=>Convert.ToString(v,CultureInfo.InvariantCulture)).ToArray();
+  supportsDvd=optionNames.Contains("dvd-device");
+  supportsBluRay=optionNames.Contains("bluray-device");
   // The lookbehind stops "10.5" from matching as "0.5". For "mpv v0.37.0" the group is 37.
   Match version=Regex.Match(Convert.ToString(await Get("mpv-version"),CultureInfo.InvariantCulture)??"","(?<!\\d)0\\.(\\d+)");
   // Newer mpv takes an index argument in loadfile before the options. If the version cannot be
@@ -283,10 +283,8 @@ internal sealed partial class MainForm : Form, IMessageFilter {
   if(!mediaLoaded||currentDisc==null||edition<0||edition==currentEdition)return;
   int generation=loadGeneration;
   var source=currentDisc.WithTitle(edition);
-  object rawBefore=await Get("playlist");
-  var before=Dictionaries(rawBefore);
-  object rawIndex=await Get("playlist-pos");
-  int index=(int)Number(rawIndex,-1);
+  var before=Dictionaries(await Get("playlist"));
+  int index=(int)Number(await Get("playlist-pos"),-1);
   if(index<0||index>=before.Count||generation!=loadGeneration)return;
   long oldId=(long)Number(Value(before[index],"id"),-1);
   var previousIds=new HashSet<long>(before.Select(e=>(long)Number(Value(e,"id"),-1)));
@@ -319,7 +317,7 @@ internal sealed partial class MainForm : Form, IMessageFilter {
   try{await Send("playlist-play-index",mergedIndex);}
   catch{await RemovePlaylistEntryAsync(insertedId);throw;}
   await RemovePlaylistEntryAsync(oldId);
-  var after=await Get("playlist");UpdatePlaylist(after);
+  UpdatePlaylist(await Get("playlist"));
   ShowStatus("タイトル "+(edition+1)+" を読み込んでいます。",false);
   } finally {
    openGate.Release();

@@ -113,8 +113,7 @@ namespace ZenneLia {
 
     private async Task LoadHlsRequestAsync(HlsOpenRequest request, string flags) {
       ShowStatus("HLSプレイリストを確認しています…", false);
-      HlsSession created = await HlsSession.CreateAsync(request, lifetime.Token);
-      HlsSession session = created;
+      HlsSession session = await HlsSession.CreateAsync(request, lifetime.Token);
       bool added = false;
       try {
         // Returning here leaves added false, so the finally disposes the new session.
@@ -217,10 +216,8 @@ namespace ZenneLia {
         int generation = loadGeneration;
         HlsManifest mediaManifest = await previous.Session.GetSelectedMediaManifestAsync(selection, lifetime.Token);
         if (generation != loadGeneration || closing || !ReferenceEquals(previous, currentHls)) return;
-        object v = await Get("playlist");
-        var entries = Dictionaries(v);
-        v = await Get("playlist-pos");
-        int index = (int)Number(v, -1);
+        var entries = Dictionaries(await Get("playlist"));
+        int index = (int)Number(await Get("playlist-pos"), -1);
         if (index < 0 || index >= entries.Count || generation != loadGeneration) return;
         long oldId = (long)Number(Value(entries[index], "id"), -1);
         var beforeIds = new HashSet<long>(entries.Select(e => (long)Number(Value(e, "id"), -1)));
@@ -242,13 +239,13 @@ namespace ZenneLia {
           var afterEntries = Dictionaries(await Get("playlist"));
           // The URL can equal an existing entry's URL, so the new entry is found by an id absent
           // before the insert.
-          var inserted_entry = afterEntries.FirstOrDefault(e => !beforeIds.Contains((long)Number(Value(e, "id"), -1)) && StringValue(e, "filename", "") == replacement.PlaybackUrl);
-          if (inserted_entry == null) throw new InvalidOperationException("HLSの選択をプレイリストに反映できませんでした。");
-          insertedId = (long)Number(Value(inserted_entry, "id"), -1); inserted = true;
+          var insertedEntry = afterEntries.FirstOrDefault(e => !beforeIds.Contains((long)Number(Value(e, "id"), -1)) && StringValue(e, "filename", "") == replacement.PlaybackUrl);
+          if (insertedEntry == null) throw new InvalidOperationException("HLSの選択をプレイリストに反映できませんでした。");
+          insertedId = (long)Number(Value(insertedEntry, "id"), -1); inserted = true;
           // If superseded after inserting, only the inserted entry and its binding are undone; with
           // an identical URL the previous binding is put back. No mpv call is made while closing.
           if (generation != loadGeneration || closing) { if (!closing) await RemovePlaylistEntryAsync(insertedId); if (replacement.PlaybackUrl != previous.PlaybackUrl) hlsBindings.Remove(replacement.PlaybackUrl); else hlsBindings[previous.PlaybackUrl] = previous; return; }
-          int targetPosition = afterEntries.IndexOf(inserted_entry);
+          int targetPosition = afterEntries.IndexOf(insertedEntry);
           // Without insert-at, the appended entry is moved into the old entry's slot.
           if (!loadFileHasIndex && targetPosition != index) { await Send("playlist-move", targetPosition, index); targetPosition = index; }
           requestedHls = replacement;

@@ -385,15 +385,15 @@ namespace ZenneLia
             double target=seekPreviewTarget.Value;
             // The current bucket may already be published from an older material
             // file after a cache swap. Ask only for a strictly better candidate.
-            double source=Math.Max(0.15,duration);
+            double tolerance=Math.Max(0.15,duration);
             if(seekPreview.HasImage&&seekPreview.ImageSeconds.HasValue)
-                source=Math.Min(source,Math.Abs(seekPreview.ImageSeconds.Value-target)-
+                tolerance=Math.Min(tolerance,Math.Abs(seekPreview.ImageSeconds.Value-target)-
                     0.001);
             // A frame already at the exact target leaves a negative tolerance, so there is nothing
             // better to ask for.
-            if(source<0)return;
+            if(tolerance<0)return;
             double cachedSeconds;
-            Bitmap cached=seekThumbnails.TryGetCachedPreview(target,source,out cachedSeconds);
+            Bitmap cached=seekThumbnails.TryGetCachedPreview(target,tolerance,out cachedSeconds);
             if(cached==null)return;
             // A cached bitmap that is no closer than the one shown is disposed here, since this
             // method owns what TryGetCachedPreview returns.
