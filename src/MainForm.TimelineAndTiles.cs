@@ -739,8 +739,8 @@ namespace ZenneLia
             // 120 units per notch; remainders carry partial notches from high-resolution wheels.
             // Integer division truncates toward zero, so -200 gives one step down with -80
             // carried.
-            if(zoomWheel) { zoomWheelRemainder+=delta; steps=zoomWheelRemainder/120; zoomWheelRemainder%=120; }
-            else { wheelRemainder+=delta; steps=wheelRemainder/120; wheelRemainder%=120; }
+            if(zoomWheel) { zoomWheelRemainder+=delta; steps=zoomWheelRemainder/MultiPlayerForm.WHEEL_DELTA; zoomWheelRemainder%=MultiPlayerForm.WHEEL_DELTA; }
+            else { wheelRemainder+=delta; steps=wheelRemainder/MultiPlayerForm.WHEEL_DELTA; wheelRemainder%=MultiPlayerForm.WHEEL_DELTA; }
             if(steps==0)return;
             // Each notch scales zoom by 2^0.25, so four notches double it; volume moves 5 per
             // notch.

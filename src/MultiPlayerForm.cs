@@ -17,7 +17,7 @@ namespace ZenneLia
         const string TileDragFormat = "ZenneLia.Tile.1";
         const int WM_KEYDOWN = 0x0100, WM_KEYUP = 0x0101, WM_CHAR = 0x0102, WM_SYSKEYDOWN = 0x0104,
             WM_SYSKEYUP = 0x0105, WM_SYSCHAR = 0x0106, WM_MOUSEWHEEL = 0x020A;
-        const int WHEEL_DELTA = 120;
+        internal const int WHEEL_DELTA = 120;
         const uint GA_ROOT = 2;
         readonly SettingsStore store;
         readonly PlayerSettings settings;
@@ -511,7 +511,7 @@ namespace ZenneLia
             if (!Enum.IsDefined(typeof(MultiVideoLayoutMode), mode)) mode = MultiVideoLayoutMode.Auto;
             layoutMode = mode;
             // The same 1 to 8 range that the column menu offers.
-            layoutColumns = Math.Max(1, Math.Min(8, columns));
+            layoutColumns = Math.Max(1, Math.Min(MultiVideoLayout.MaximumColumns, columns));
             focusedPlayer = null;
             settings.MultiVideoLayout = mode.ToString();
             settings.MultiVideoColumns = layoutColumns;
@@ -537,7 +537,7 @@ namespace ZenneLia
                 layoutMenu.DropDownItems.Add(item);
             }
             var columns = new ToolStripMenuItem("列数を指定");
-            for (int n = 1; n <= 8; n++)
+            for (int n = 1; n <= MultiVideoLayout.MaximumColumns; n++)
             {
                 int count = n;
                 var item = new ToolStripMenuItem(count + "列") { Checked = focusedPlayer == null

@@ -10,7 +10,7 @@ namespace ZenneLia
     /// </summary>
     internal static class MultiVideoLayout
     {
-        const int MaximumColumns = 8;
+        internal const int MaximumColumns = 8;
 
         public static Rectangle[] Calculate(Rectangle area, double[] aspectRatios, MultiVideoLayoutMode mode, int columns, int gap)
         {
