@@ -113,6 +113,8 @@ namespace ZenneLia.Tests
                 app.UI(() => { all(window).First(c => c.AccessibleName == "全動画の移動先の基準時刻").Text = "00:02.000"; ((Button)find("時刻へ揃える")).PerformClick(); return 0; });
                 app.WaitUntil(() => app.Host.ReadComparisonMedia().All(s => Math.Abs(s.Position - 2) < 0.05 && !s.Player.IsPlaying));
 
+                // The button is enabled once the alignment has ended, as a user sees it.
+                app.WaitUntil(() => find("現在位置を測定").Enabled);
                 app.UI(() => { ((Button)find("現在位置を測定")).PerformClick(); return 0; });
                 var grid = app.UI(() => all(window).OfType<DataGridView>().Single());
                 app.WaitUntil(() => grid.Rows[1].Cells[5].Value as string != "—", 60000);

@@ -146,8 +146,9 @@ namespace ZenneLia.Tests
                 Key(app, tile, Keys.OemOpenBrackets);
                 Key(app, tile, Keys.Right | Keys.Alt);
                 app.WaitUntil(() => Math.Abs(tile.ReadComparisonState().Position - 2) < 0.05);
+                // Setting B jumps to A and plays.
                 Key(app, tile, Keys.OemCloseBrackets);
-                Key(app, tile, Keys.Space);
+                app.WaitUntil(() => !tile.ReadComparisonState().Paused);
                 var seen = new List<double>();
                 for (int i = 0; i < 25; i++) { Thread.Sleep(100); seen.Add(State(app, tile).Position); }
                 Assert.All(seen, p => Assert.InRange(p, 0.95, 2.1));
